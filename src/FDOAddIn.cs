@@ -1,7 +1,7 @@
 using System;
 
 using Bentley.Interop.MicroStationDGN;
-using Bentley.MicroStation.AddIn;
+using Bentley.MicroStation;
 using Bentley.MicroStation.InteropServices;
 
 using FDOAddIn.Common;

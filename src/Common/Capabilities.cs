@@ -6,7 +6,7 @@ namespace FDOAddIn.Common
   using OSGeo.FDO.Connections.Capabilities;
   using OSGeo.FDO.Schema;
   using OSGeo.FDO.Common;
-  using FDOAddIn.MS32;
+  using global::FDOAddIn.MS32;
 
   /// <summary>
   /// Static helpers that report a connection's capabilities through DgnHelper messages. Each method

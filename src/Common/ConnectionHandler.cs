@@ -4,7 +4,9 @@ namespace FDOAddIn.Common
   using OSGeo.FDO;
   using OSGeo.FDO.ClientServices;
   using OSGeo.FDO.Connections;
-  using FDOAddIn.MS32;
+  using OSGeo.FDO.Commands.Schema;
+  using OSGeo.FDO.Schema;
+  using global::FDOAddIn.MS32;
 
   /// <summary>
   /// Holds the process-wide FDO manager and registry used by every connection in the add-in.
@@ -154,5 +156,41 @@ namespace FDOAddIn.Common
       // This is false if Open returned without the state becoming Open.
       return retVal;
     } // OpenConnection()
+
+    /// <summary>
+    /// Returns the classes of all schemas of the connection, or null after an error message.
+    /// </summary>
+    public static ClassCollection DescribeSchema(IConnection connection)
+    {
+      try
+      {
+        IDescribeSchema describeSchema = (IDescribeSchema)connection.CreateCommand(OSGeo.FDO.Commands.CommandType.CommandType_DescribeSchema);
+        ClassCollection classes = null;
+        foreach (FeatureSchema schema in describeSchema.Execute())
+        {
+          if (classes == null)
+          {
+            classes = schema.Classes;
+          }
+          else
+          {
+            foreach (ClassDefinition classDefinition in schema.Classes)
+            {
+              classes.Add(classDefinition);
+            }
+          }
+        }
+        return classes;
+      }
+      catch (OSGeo.FDO.Common.Exception fdoEx)
+      {
+        DgnHelper.ShowMessage(MessagePriority.Error, "DescribeSchema: " + fdoEx.Message);
+      }
+      catch (Exception ex)
+      {
+        DgnHelper.ShowMessage(MessagePriority.Error, "DescribeSchema: " + ex.Message);
+      }
+      return null;
+    } // DescribeSchema()
   }
 }

@@ -4,7 +4,7 @@ namespace FDOAddIn.Common
   using System.Collections.Generic;
   using OSGeo.FDO.Commands.Feature;
   using OSGeo.FDO.Schema;
-  using FDOAddIn.MS32;
+  using global::FDOAddIn.MS32;
 
   /// <summary>
   /// An ElementAttribute list.

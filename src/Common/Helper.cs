@@ -152,7 +152,7 @@ namespace FDOAddIn.Common
 
             try
             {
-                if (lic == null && initiate)
+                if (String.IsNullOrEmpty(lic) && initiate)
                 { // first time use
                     DateTime expiryDate = DateTime.Today;
                     expiryDate = expiryDate.AddDays(31.0);

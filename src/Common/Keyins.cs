@@ -26,6 +26,32 @@ namespace FDOAddIn.Common
 
         public static void CmdRead(string unparsed)
         {
+            if (Globals.ActiveMap != null)
+            {
+                // The layers last chosen with Read while they belong to the active map, else the
+                // active map's selected layers.
+                System.Collections.ArrayList mapLayers = new System.Collections.ArrayList();
+                System.Collections.ArrayList selectedLayers = new System.Collections.ArrayList();
+                foreach (MapLayer layer in Globals.ActiveMap)
+                {
+                    mapLayers.Add(layer);
+                    if (layer.IsSelected)
+                        selectedLayers.Add(layer);
+                }
+                bool lastChosen = FDOHelper.MapLayers != null;
+                if (lastChosen)
+                {
+                    foreach (MapLayer layer in FDOHelper.MapLayers)
+                        lastChosen = lastChosen && mapLayers.Contains(layer);
+                }
+                if (!lastChosen)
+                    FDOHelper.MapLayers = selectedLayers;
+                FDOHelper.LoadCurrentMap();
+            }
+            else
+            {
+                DgnHelper.ShowMessage(MessagePriority.Error, "This command requires an activ map");
+            }
         }
 
         public static void CmdWrite(string unparsed)
@@ -35,6 +61,14 @@ namespace FDOAddIn.Common
 
         public static void CmdConnect(string unparsed)
         {
+            if (Globals.ActiveMap != null)
+            {
+                Globals.ActiveMap.OpenAllConnections();
+            }
+            else
+            {
+                DgnHelper.ShowMessage(MessagePriority.Error, "This command requires an activ map");
+            }
         }
 
         public static void CmdAbout(string unparsed)

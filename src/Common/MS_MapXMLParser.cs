@@ -8,9 +8,8 @@ namespace FDOAddIn.Common
     using System.Xml.Linq;
 
     // FDOAddIn specific
-    using FDOAddIn.Common;
-    using FDOAddIn.GDA;
-    using FDOAddIn.MS32;
+    using global::FDOAddIn.Common;
+    using global::FDOAddIn.MS32;
 
     /// <summary>
     /// Specialized XML parser for MS
@@ -116,7 +115,7 @@ namespace FDOAddIn.Common
                     // Enum.Parse is case-sensitive and throws on a value that is not a
                     // MapLayerType member.
                     mapLayer.LayerType = (MapLayerType)Enum.Parse(typeof(MapLayerType), node.Attributes["type"].Value);
-                    mapLayer.PreferedGeometryType = (node.Attributes.GetNamedItem("prefered_type") != null ? (MapLayerType)Enum.Parse(typeof(MapLayerType), node.Attributes["prefered_type"].Value) : MapLayerType.Undefined);
+                    mapLayer.PreferedGeometryType = (node.Attributes.GetNamedItem("prefered_type") != null ? (MapLayerType)Enum.Parse(typeof(MapLayerType), node.Attributes["prefered_type"].Value) : MapLayerType.Mixed);
                     mapLayer.FillType = FillType.None;
 
                     foreach (XmlNode childNode in node.ChildNodes)

@@ -370,7 +370,7 @@ namespace FDOAddIn.Common
 			{
 				if (fc.ClassType == ClassType.ClassType_FeatureClass)
 				{
-					FDOAddIn.MS32.MapLayer ml = new FDOAddIn.MS32.MapLayer(fc, conInfo.Name);
+					global::FDOAddIn.MS32.MapLayer ml = new global::FDOAddIn.MS32.MapLayer(fc, conInfo.Name);
 					if (ml.FeatureName != null)
 					{
 						// Priorities run 0, 1, 2 and so on over kept layers only; classes without
@@ -462,14 +462,14 @@ namespace FDOAddIn.Common
 						// layers are appended.
 						return;
 					}
-					else if (!newConName.Equals(conInfo.Name))
+					else if (!newConName.Equals(kvp.Key))
 					{
 						// Layers of the appended map are repointed before they are moved, so they
 						// reference the name the connection has here, whether renamed or that of
 						// an existing duplicate.
 						foreach (MapLayer ml in newMap.mapLayers)
 						{
-							if (ml.ConnectionName.Equals(conInfo.Name, StringComparison.CurrentCultureIgnoreCase))
+							if (ml.ConnectionName.Equals(kvp.Key, StringComparison.CurrentCultureIgnoreCase))
 							{
 								ml.ConnectionName = newConName;
 							}

@@ -3,7 +3,7 @@ namespace FDOAddIn.Common
     using System;
     using System.Diagnostics;
 
-    using FDOAddIn.MS32;
+    using global::FDOAddIn.MS32;
 
     /// <summary>
     /// Very simple time and performance testing

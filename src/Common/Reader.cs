@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 
@@ -8,6 +9,7 @@ using Bentley.MicroStation.InteropServices;
 
 using OSGeo.FDO.Commands;
 using OSGeo.FDO.Commands.Feature;
+using OSGeo.FDO.Commands.SQL;
 using OSGeo.FDO.Schema;
 using OSGeo.FDO.Common;
 using OSGeo.FDO.Runtime;
@@ -379,6 +381,56 @@ namespace FDOAddIn.Common
       }
 
       return filter;
+    }
+
+    /// <summary>
+    /// Runs an SQL statement on the active map's connection of that name, opened if it is not.
+    /// Returns the first column of each row as text, or null after an error message.
+    /// </summary>
+    public static List<string> SQLQuery(string connectionName, string sql)
+    {
+      ISQLDataReader rdr = null;
+      try
+      {
+        ConnectionInfo conInfo = Globals.ActiveMap.GetConnectionInfo(connectionName);
+        if (conInfo.FDOConnection == null || conInfo.FDOConnection.ConnectionState != ConnectionState.ConnectionState_Open)
+        {
+          conInfo.Connect();
+          conInfo.OpenConnection();
+        }
+        if (!Capabilities.SupportsCommand(conInfo.FDOConnection, CommandType.CommandType_SQLCommand))
+        {
+          DgnHelper.ShowMessage(MessagePriority.Error, "SQLQuery: The connection " + connectionName + " does not support SQL commands");
+          return null;
+        }
+
+        ISQLCommand sqlCmd = (ISQLCommand)conInfo.FDOConnection.CreateCommand(CommandType.CommandType_SQLCommand);
+        sqlCmd.SQLStatement = sql;
+        rdr = sqlCmd.ExecuteReader();
+        List<string> list = new List<string>();
+        string column = rdr.GetColumnName(0);
+        while (rdr.ReadNext())
+        {
+          list.Add(rdr.IsNull(column) ? string.Empty : rdr.GetString(column));
+        }
+        return list;
+      }
+      catch (OSGeo.FDO.Common.Exception fdoex)
+      {
+        DgnHelper.ShowMessage(MessagePriority.Error, "SQLQuery: " + fdoex.Message, sql, MessageAlert.None);
+      }
+      catch (System.Exception ex)
+      {
+        DgnHelper.ShowMessage(MessagePriority.Error, "SQLQuery: " + ex.Message, sql, MessageAlert.None);
+      }
+      finally
+      {
+        if (rdr != null)
+        {
+          rdr.Close();
+        }
+      }
+      return null;
     }
   }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 
 using System.Xml;
+using System.Xml.Linq;
 using System.Drawing;
 
 using FDOAddIn.MS32;
@@ -427,6 +428,97 @@ namespace FDOAddIn.Common
       {
         DgnHelper.ShowMessage(MessagePriority.Error, "GetEntityInfo: " + ex.Message, "", MessageAlert.None);
       }
+    }
+
+    // Write the map in the form GetMapLayers and GetConnections read back: each layer holds its
+    // connection inside fdo_datasource. Unselected layers are written only when saveAll is set,
+    // and passwords are never written.
+    public override void SaveAsXML(Map map, string fileName, bool saveAll)
+    {
+      try
+      {
+        XElement layersElement = new XElement("fdo_layers");
+        map.Reset();
+        foreach (MapLayer mapLayer in map)
+        {
+          if (!mapLayer.IsSelected && !saveAll)
+            continue;
+
+          // Inverse of GetLineMSWeight: MS weight w > 0 is Topocad 6 + 2w, up to MS weight 9.
+          XElement layerElement = new XElement("fdo_layer",
+            new XAttribute("name", mapLayer.LevelName),
+            AttributeOrNull("sql", mapLayer.Query),
+            new XAttribute("color", this.GetTopocadColor(mapLayer.Color)),
+            AttributeOrNull("linetype", mapLayer.Style),
+            new XAttribute("lineweight", mapLayer.Weight > 0 ? 6 + 2 * Math.Min(mapLayer.Weight, 9) : 0));
+
+          XElement sourceElement = new XElement("fdo_datasource",
+            AttributeOrNull("name", mapLayer.FeatureName),
+            AttributeOrNull("types", mapLayer.LayerTypes));
+          ConnectionInfo connection;
+          if (mapLayer.ConnectionName != null && map.Connections.TryGetValue(mapLayer.ConnectionName, out connection))
+          {
+            XElement connectionElement = new XElement("fdo_connection",
+              new XAttribute("name", connection.Name),
+              AttributeOrNull("provider", connection.Provider));
+            if (connection.ConnectionParams != null)
+            {
+              foreach (KeyValuePair<string, string> param in connection.ConnectionParams)
+              {
+                if (param.Key.ToLower() != "password")
+                  connectionElement.Add(new XElement(param.Key, param.Value));
+              }
+            }
+            sourceElement.Add(connectionElement);
+          }
+          layerElement.Add(sourceElement);
+
+          if (mapLayer.Attributes.Count > 0)
+          {
+            XElement attributesElement = new XElement("fdo_attributes");
+            foreach (ElementAttribute attribute in mapLayer.Attributes)
+              attributesElement.Add(new XElement("fdo_attribute", new XAttribute("name", attribute.Name)));
+            layerElement.Add(attributesElement);
+          }
+
+          XElement styleElement = new XElement("fdo_entity_style");
+          if (mapLayer.PointType == MapPointType.Symbol)
+            styleElement.Add(new XElement("fdo_point_style", AttributeOrNull("symbol", mapLayer.Symbol)));
+          if (mapLayer.FillType != FillType.None)
+            styleElement.Add(new XElement("fdo_polygon_style", new XAttribute("fill_color", this.GetTopocadColor(mapLayer.FillColor))));
+          if (mapLayer.PointType == MapPointType.Text)
+          {
+            // Inverse of GetJustificationFromTopocadNumber.
+            int ju = mapLayer.TextInfo.Justification == Bentley.Interop.MicroStationDGN.MsdTextJustification.CenterTop ? 2
+              : mapLayer.TextInfo.Justification == Bentley.Interop.MicroStationDGN.MsdTextJustification.CenterBottom ? 8 : 5;
+            styleElement.Add(new XElement("fdo_text_style",
+              AttributeOrNull("font", mapLayer.TextInfo.FontName),
+              new XAttribute("height", mapLayer.TextInfo.TextSize.ToString(CultureInfo.InvariantCulture)),
+              new XAttribute("ju", ju),
+              AttributeOrNull("text_col", mapLayer.AnnotationColumn),
+              AttributeOrNull("rot_col", mapLayer.RotationColumn)));
+          }
+          if (styleElement.HasElements)
+            layerElement.Add(styleElement);
+
+          layersElement.Add(layerElement);
+        }
+
+        XDocument resultDoc = new XDocument(new XElement("fdo_maps",
+          new XElement("fdo_map", new XAttribute("name", map.MapName), layersElement)));
+        resultDoc.Save(fileName);
+      }
+      catch (Exception e)
+      {
+        DgnHelper.ShowMessage(MessagePriority.Error, "SaveAsXML: " + e.Message, string.Empty, MessageAlert.None);
+      }
+    }
+
+    // A raw DGN colour as Topocad stores it, red in the lowest byte (the inverse of GetMapLayer).
+    private int GetTopocadColor(int rawColor)
+    {
+      System.Drawing.Color c = DgnHelper.GetSystemColorFromRawColor(rawColor);
+      return c.R | (c.G << 8) | (c.B << 16);
     }
 
     // Convert Topocad Weights to MS. The first 8 are equal, must also be equal to MS 0, and the TopocadWeight is by 0 based.

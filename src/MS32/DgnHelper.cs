@@ -542,7 +542,7 @@ namespace FDOAddIn.MS32
         {
             string returnValue = string.Empty;
 
-            if(constraint == MSSpatialConstraint.WindowView)
+            if(constraint == MSSpatialConstraint.View)
             {
                 double lowX = 0;
                 double lowY = 0;

@@ -176,7 +176,7 @@ namespace FDOAddIn.MS32
             foreach (MapLayer ml in mapLayers)
             {
                 // whole map or only for this layer
-                if (Globals.UseAttributes == AttributesUsage.Dgn || 
+                if (Globals.UseAttributes == AttributesUsage.Always || 
                     (Globals.UseAttributes == AttributesUsage.ByMapLayer && ml.UseAttributes == true))
                 {
                     // just to be sure, make sure FDO destination connection is configured

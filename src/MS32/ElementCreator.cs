@@ -22,7 +22,7 @@ namespace FDOAddIn.MS32
         /// </summary>
         private static Bentley.Interop.MicroStationDGN.Application app = Utilities.ComApp;
         private static Bentley.Interop.MicroStationDGN.Element createElementTemplate = null;
-        private static FDOAddIn.Common.MapLayer currentMapLayer = null;
+        private static MapLayer currentMapLayer = null;
         private static Bentley.Interop.MicroStationDGN.ModelReference outputModel = null;
 
         #region DLL_Calls
@@ -55,7 +55,7 @@ namespace FDOAddIn.MS32
         /// </summary>
         /// <param name="outputModel"></param>
         /// <param name="mapLayer"></param>
-        public static void Initiate(Bentley.Interop.MicroStationDGN.ModelReference outputModel, FDOAddIn.Common.MapLayer mapLayer)
+        public static void Initiate(Bentley.Interop.MicroStationDGN.ModelReference outputModel, MapLayer mapLayer)
         {
             Bentley.Interop.MicroStationDGN.Point3d[] vertices = new Bentley.Interop.MicroStationDGN.Point3d[5];
 
@@ -180,7 +180,7 @@ namespace FDOAddIn.MS32
                 {
                     element = CreateCellElement(vertices[0], rotation);
                 }
-                else if (currentMapLayer.PointType == MapPointType.Simple)
+                else if (currentMapLayer.PointType == MapPointType.Point)
                 {
 
                     element = app.CreateLineElement1(createElementTemplate, vertices);

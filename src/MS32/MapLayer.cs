@@ -183,7 +183,7 @@ namespace FDOAddIn.MS32
                 // 0, which follows the view background. Other colors are stored unchanged, and
                 // FillColor never gets this mapping.
                 color = value;
-                if (Globals.UseIndexColor != IndexColorMode.Off)
+                if (Globals.UseIndexColor != IndexColorMode.NotUsed)
                 {
                     // Check if color should be set to 0
                     System.Drawing.Color usedColor = DgnHelper.GetSystemColorFromRawColor(value);
@@ -355,6 +355,23 @@ namespace FDOAddIn.MS32
             TextInfo = new TextInfo();
             MapListIndex = -1;
             IsSelected = true;
+        }
+
+        /*
+         * Layer of an FDO feature class. FeatureName stays null for a class without geometry, and
+         * the caller skips such a layer.
+         */
+        public MapLayer(OSGeo.FDO.Schema.ClassDefinition classDefinition, string connectionName)
+            : this()
+        {
+            ConnectionName = connectionName;
+            OSGeo.FDO.Schema.FeatureClass featureClass = classDefinition as OSGeo.FDO.Schema.FeatureClass;
+            if (featureClass != null && featureClass.GeometryProperty != null)
+            {
+                FeatureName = classDefinition.Name;
+                LayerType = GetLayerTypeFromFDO(featureClass.GeometryProperty.GeometryTypes);
+                Dimension = featureClass.GeometryProperty.HasElevation ? MapLayerDimension.Is3D : MapLayerDimension.Is2D;
+            }
         }
 
         public static int GetRandomColor()
@@ -570,7 +587,12 @@ namespace FDOAddIn.MS32
 
         public bool IsGeometryValidForLayer(OSGeo.FDO.Common.GeometryType fdoType)
         {
-            MapLayerType layerType = GetLayerTypeFromFDO((int)fdoType);
+            // FDO GeometryType codes of Point, Line and Polygon layers: points and multipoints, line
+            // and curve strings and their multis, polygons and curve polygons and their multis.
+            string[] codes = { "|1|4|", "|2|5|10|12|", "|3|6|11|13|" };
+            MapLayerType layerType = MapLayerType.Mixed;
+            for (int i = 0; i < codes.Length; i++)
+                if (codes[i].Contains("|" + (int)fdoType + "|")) layerType = (MapLayerType)(i + 1);
             // A Mixed preference accepts every geometry. Otherwise, a type that maps to Mixed is
             // never accepted.
             if ((PreferedGeometryType == MapLayerType.Mixed) || (layerType == PreferedGeometryType))

@@ -51,7 +51,7 @@ namespace FDOAddIn.MS32
             TextStyleName = null;
             FontName = "Arial";
             Font = null;
-            Justification = MsdTextJustification.msdTextJustificationCenterCenter;
+            Justification = MsdTextJustification.CenterCenter;
             TextSize = 1.0;
             if (DgnHelper.IsCfgVariableDefined("FDO_MAP_DEFAULT_TEXT_SIZE"))
             {
