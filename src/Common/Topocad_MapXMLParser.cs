@@ -484,7 +484,8 @@ namespace FDOAddIn.Common
           XElement styleElement = new XElement("fdo_entity_style");
           if (mapLayer.PointType == MapPointType.Symbol)
             styleElement.Add(new XElement("fdo_point_style", AttributeOrNull("symbol", mapLayer.Symbol)));
-          if (mapLayer.FillType != FillType.None)
+          // A fill colour reads back as an Outline fill, the only fill type this format holds.
+          if (mapLayer.FillType == FillType.Outline)
             styleElement.Add(new XElement("fdo_polygon_style", new XAttribute("fill_color", this.GetTopocadColor(mapLayer.FillColor))));
           if (mapLayer.PointType == MapPointType.Text)
           {

@@ -756,8 +756,8 @@ namespace FDOAddIn.MS32
         {
             System.Drawing.Color sysColor = System.Drawing.Color.FromArgb(app.ActiveModelReference.InternalColorToRGBColor(rawColor));
             
-            // alpha is always 255
-            return System.Drawing.Color.FromArgb(255, sysColor);
+            // alpha is always 255; the RGB value has red in its lowest byte (0x00BBGGRR)
+            return System.Drawing.Color.FromArgb(255, sysColor.B, sysColor.G, sysColor.R);
         }
 
         public static ArrayList GetLineStyleList()

@@ -75,6 +75,7 @@ internal sealed class SqliteConnectionImp : IConnection, IConnectionInfo, IConne
         get { return connectionString; }
         set
         {
+            if (db != null && value == connectionString) return;
             if (db != null) throw new FdoException("The connection string cannot change while the connection is open");
             string path = null;
             foreach (string pair in (value ?? string.Empty).Split(';'))
@@ -93,7 +94,7 @@ internal sealed class SqliteConnectionImp : IConnection, IConnectionInfo, IConne
 
     public ConnectionState Open()
     {
-        if (db != null) throw new FdoException("The connection is already open");
+        if (db != null) return ConnectionState;
         if (string.IsNullOrEmpty(file)) throw new FdoException("Connection property '" + FileProperty + "' is not set");
         if (!System.IO.File.Exists(file)) throw new FdoException("SQLite file '" + file + "' does not exist");
         var builder = new SqliteConnectionStringBuilder { DataSource = file, FailIfMissing = true, ReadOnly = true };
