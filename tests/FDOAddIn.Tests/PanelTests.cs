@@ -1,0 +1,199 @@
+// The panel's jobs, driven as a user drives them: FDO DIALOG, then its buttons and dialogs.
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using FDOAddIn.Common;
+using FDOAddIn.MS32;
+using Xunit;
+using static FDOAddIn.Tests.Data;
+
+namespace FDOAddIn.Tests
+{
+    [Collection("host")]
+    public class PanelTests : IDisposable
+    {
+        FrmFDO panel;
+
+        T F<T>(string name) => Ui.Field<T>(panel, name);
+
+        string[] Items => F<ListView>("listView_Features").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+
+        /// <summary>FDO DIALOG, then the map file chosen in the panel's map list.</summary>
+        void Open(string mapFile = null)
+        {
+            Session.Keyin("FDO DIALOG");
+            panel = Ui.Open<FrmFDO>();
+            if (mapFile != null)
+                Session.Do(() => { var maps = F<ComboBox>("comboBox_MapList"); maps.SelectedIndex = maps.FindStringExact(mapFile); });
+        }
+
+        /// <summary>Read with the spatial filter All, into a new design file.</summary>
+        void ReadButton() => Session.Do(() =>
+        {
+            Session.Host.NewDesign();
+            F<ComboBox>("comboBox_SpatialFilter").SelectedIndex = 3;
+            F<Button>("button_Load").PerformClick();
+        });
+
+        public void Dispose() => Session.Do(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); });
+
+        [Fact]
+        public void DialogKeyinOpensThePanelOnceWithTheMapList()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open();
+            Session.Keyin("FDO DIALOG");
+            Session.Do(() =>
+            {
+                Assert.Single(Application.OpenForms.OfType<FrmFDO>());
+                Assert.True(panel.Visible);
+                Assert.Equal("FDO Reader", panel.Text);
+                Assert.Contains("world.xml", F<ComboBox>("comboBox_MapList").Items.Cast<object>().Select(o => o.ToString()));
+                Assert.Equal("Untitled", Globals.ActiveMap.MapName);
+            });
+        }
+
+        [Fact]
+        public void OpensAMicroStationMapAndATopocadMap()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open("world.xml");
+            Assert.Equal(new[] { "Pts", "Roads", "Parcels" }, Items);
+            Assert.Equal("world", F<TextBox>("textBox_MapName").Text);
+
+            string topocad = Session.NewDir() + "topocad.xml";
+            File.WriteAllText(topocad, "<fdo_maps><fdo_map name='T1'><fdo_layers><fdo_layer name='Main roads' sql='kind = 1' lineweight='10'>"
+                + "<fdo_datasource name='roads' types='2|5'><fdo_connection name='tc' provider='OSGeo.SQLite.3.8'><File>" + World + "</File></fdo_connection>"
+                + "</fdo_datasource></fdo_layer></fdo_layers></fdo_map></fdo_maps>");
+            Session.Do(() => panel.LoadMapFromFile(topocad));
+            Assert.Equal(new[] { "Main roads" }, Items);
+            MapLayer layer = Globals.ActiveMap.GetItem(0);
+            Assert.Equal(("T1", "roads", MapLayerType.Line, "kind = 1", 2), (Globals.ActiveMap.MapName, layer.FeatureName, layer.LayerType, layer.Query, layer.Weight));
+            Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo(layer.ConnectionName).GetParameter("File"));
+        }
+
+        [Fact]
+        public void ConnectMakesAnInstantMapOfTheFeatureClasses()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open();
+            Ui.Answer<FrmConnect>(() => F<ToolStripButton>("toolStripButton_OpenDataSource").PerformClick(), f =>
+            {
+                Ui.Set(f, "textBox_File", World);
+                Ui.Click(f, "button_OK");
+            });
+            Assert.Equal("Instant Map", Globals.ActiveMap.MapName);
+            Assert.Equal(new[] { "points", "roads", "parcels", "things" }, Items);
+            Assert.Equal(MapLayerType.Polygon, Globals.ActiveMap.FindClass("parcels").LayerType);
+            Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo(Globals.INSTANT_CONNECTION_NAME).GetParameter("File"));
+        }
+
+        [Fact]
+        public void ReadButtonDrawsTheCheckedLayersWithLevelsAndAttributes()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open("world.xml");
+            Session.Do(() => F<ListView>("listView_Features").Items[0].Checked = false);
+            ReadButton();
+            Assert.Equal(new[] { "Roads:Line:1", "Roads:Line:2", "Roads:Line:3", "Roads:Line:4", "Roads:Line:5",
+                "Parcels:ShapeWithHoles:1", "Parcels:Shape:2" }, Rows());
+            string design = Session.Host.DesignText();
+            Assert.Contains("level \"Parcels\" color=", design);
+            Assert.DoesNotContain("level \"Pts\"", design);
+            Assert.Contains(" parcels(id:long, owner:string)", design);
+            Assert.Contains(" id=1 owner=\"Ann\"", design);
+        }
+
+        [Fact]
+        public void AddMapAppendsTheTickedLayersWithTheirOwnConnection()
+        {
+            _ = WorldMap;
+            string other = Session.NewDir() + "other.sqlite";
+            File.Copy(World, other);
+            MsMap(Session.Maps, "extra.xml", other, Layer("Extra roads", "Line", "roads") + Layer("Extra points", "Point", "points"));
+            Open("world.xml");
+            Ui.Answer<FrmAddMap>(() => F<ToolStripButton>("toolStripButton_AddMap").PerformClick(), f =>
+            {
+                var files = Ui.Field<ComboBox>(f, "comboBox_File");
+                files.SelectedIndex = files.FindStringExact("extra.xml");
+                Ui.Field<CheckedListBox>(f, "checkedListBox_Layers").SetItemChecked(0, false);
+                Ui.Click(f, "button_OK");
+            });
+            Assert.Equal(new[] { "Pts", "Roads", "Parcels", "Extra points" }, Items);
+            string connection = Globals.ActiveMap.FindItem("Extra points").ConnectionName;
+            Assert.NotEqual("db", connection);
+            Assert.Equal(other, Globals.ActiveMap.GetConnectionInfo(connection).GetParameter("File"));
+            Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo("db").GetParameter("File"));
+        }
+
+        [Fact]
+        public void EditCloneAndDeleteALayer()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open("world.xml");
+            var list = F<ListView>("listView_Features");
+            Session.Do(() => list.Items[1].Selected = true);
+            Ui.Answer<FrmEditMapLayer>(() => F<ToolStripMenuItem>("editMenuItem").PerformClick(), f =>
+            {
+                Ui.Set(f, "textBox_LevelName", "Streets");
+                Ui.Set(f, "textBox_Query", "kind = 2");
+                Ui.Field<NumericUpDown>(f, "numericUpDown_Weight").Value = 3;
+                Ui.Click(f, "button_OK");
+            });
+            Assert.Equal(new[] { "Pts", "Streets", "Parcels" }, Items);
+            Assert.Contains("Streets:Line:4", Read(Globals.ActiveMap));
+            Assert.DoesNotContain("Streets:Line:1", Rows());
+            Assert.Contains("level \"Streets\" color=", Session.Host.DesignText());
+            Assert.Contains(" weight=3 ", Session.Host.DesignText().Split('\n').Single(l => l.StartsWith("level \"Streets\"")));
+
+            Session.Do(() => F<ToolStripMenuItem>("cloneMenuItem").PerformClick());
+            Assert.Equal(new[] { "Pts", "Streets", "Copy 1 of Streets", "Parcels" }, Items);
+            Assert.Equal("kind = 2", Globals.ActiveMap.FindItem("Copy 1 of Streets").Query);
+
+            Session.Do(() => { list.Items[0].Selected = true; F<ToolStripMenuItem>("deleteMenuItem").PerformClick(); });
+            Assert.Equal(new[] { "Streets", "Copy 1 of Streets", "Parcels" }, Items);
+            Assert.Equal(3, Globals.ActiveMap.NumberOfMapLayers());
+        }
+
+        [Fact]
+        public void SettingsChangeTheNextRead()
+        {
+            _ = WorldMap; // the world map in the panel's map list
+            Open("world.xml");
+            try
+            {
+                Ui.Answer<FrmSettings>(() => F<ToolStripButton>("toolStripButton_Settings").PerformClick(), f =>
+                {
+                    Ui.Field<CheckBox>(f, "checkBox_CreateLayersOnly").Checked = true;
+                    Ui.Click(f, "button_OK");
+                });
+                ReadButton();
+                Assert.Empty(Rows());
+                Assert.Contains("level \"Parcels\"", Session.Host.DesignText());
+            }
+            finally { Globals.CreateLayersOnly = false; }
+        }
+
+        [Fact]
+        public void MapViewsAreAddedSavedAndOffered()
+        {
+            Open();
+            var views = F<ComboBox>("comboBox_MapView");
+            Session.Do(() => F<ComboBox>("comboBox_SpatialFilter").SelectedIndex = 2);
+            Assert.True(views.Enabled);
+            Ui.Answer<FrmMapView>(() => F<Button>("button_ViewCommand").PerformClick(), f =>
+            {
+                Ui.Set(f, "textBox_Name", "West");
+                Ui.Set(f, "textBox_East", "100");
+                Ui.Set(f, "textBox_North", "150");
+                Ui.Set(f, "textBox_Buffer", "50");
+                Ui.Click(f, "button_Add");
+                Ui.Click(f, "button_Save");
+                Ui.Click(f, "button_Close");
+            });
+            Assert.Equal(new[] { "East", "West" }, views.Items.Cast<object>().Select(o => o.ToString()));
+            Assert.Contains("name=\"West\" center_y=\"100\" center_x=\"150\" buffer=\"50\"", File.ReadAllText(Session.Maps + "FdoMapViews.xml"));
+        }
+    }
+}
