@@ -16,12 +16,7 @@ namespace Bentley.Interop.MicroStationDGN
     public enum MsdMessageCenterPriority { Info, Warning, Error, Debug }
     public enum MsdTextJustification
     {
-        LeftTop, LeftCenter, LeftBottom, CenterTop, CenterCenter, CenterBottom, RightTop, RightCenter, RightBottom,
-        msdTextJustificationLeftTop = LeftTop, msdTextJustificationLeftCenter = LeftCenter,
-        msdTextJustificationLeftBottom = LeftBottom, msdTextJustificationCenterTop = CenterTop,
-        msdTextJustificationCenterCenter = CenterCenter, msdTextJustificationCenterBottom = CenterBottom,
-        msdTextJustificationRightTop = RightTop, msdTextJustificationRightCenter = RightCenter,
-        msdTextJustificationRightBottom = RightBottom
+        LeftTop, LeftCenter, LeftBottom, CenterTop, CenterCenter, CenterBottom, RightTop, RightCenter, RightBottom
     }
 
     public struct Point3d
