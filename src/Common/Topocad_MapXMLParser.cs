@@ -519,7 +519,7 @@ namespace FDOAddIn.Common
     private int GetTopocadColor(int rawColor)
     {
       System.Drawing.Color c = DgnHelper.GetSystemColorFromRawColor(rawColor);
-      return c.R | (c.G << 8) | (c.B << 16);
+      return DgnHelper.RGB(c.B, c.G, c.R);
     }
 
     // Convert Topocad Weights to MS. The first 8 are equal, must also be equal to MS 0, and the TopocadWeight is by 0 based.

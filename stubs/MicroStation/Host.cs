@@ -245,7 +245,7 @@ namespace Bentley.MicroStation.Hosting
         }
 
         static string TextStyleText(TextStyle t) => Q(t.Name) + " height=" + Fmt.N(t.Height) + " width=" + Fmt.N(t.Width)
-            + " justification=" + (Enum.GetNames(typeof(MsdTextJustification)).FirstOrDefault(n => !n.StartsWith("msd") && Enum.Parse(typeof(MsdTextJustification), n).Equals(t.Justification)) ?? ((int)t.Justification).ToString())
+            + " justification=" + t.Justification
             + (t.Font != null ? " font=" + Q(t.Font.Name) : "");
         static string LevelName(Level l) => l == null ? "none" : Q(l.Name);
         static string Weight(int w) => w == Interop.MicroStationDGN.Application.ByLevel ? "bylevel" : w.ToString(CultureInfo.InvariantCulture);
