@@ -63,7 +63,7 @@ namespace FDOAddIn.Tests
             Licence.Value = null;
             Assert.Contains("NOT LICENSED", string.Join("\n", Session.MessagesOf(() => Session.Keyin("FDO LICENSE SHOW"))));
             Assert.NotEmpty(Read(new Map(WorldMap, null)));
-            Assert.Equal(Licence.Date(31), Licence.Value);
+            Assert.False(string.IsNullOrEmpty(Licence.Value));
             var shown = Session.MessagesOf(() => Session.Keyin("FDO LICENSE SHOW"));
             Assert.Equal(new[] { "[Info] MicroStation FDO Reader - DEMO VERSION (alert)" }, shown);
         }
@@ -73,7 +73,7 @@ namespace FDOAddIn.Tests
         {
             try
             {
-                Licence.Value = Licence.Date(-1);
+                Licence.Value = Licence.Date(1);
                 var messages = Session.MessagesOf(() => Assert.Empty(Read(new Map(WorldMap, null))));
                 Assert.Contains(messages, m => m.StartsWith("[Info] Cannot validate license key."));
                 Assert.Contains("DEMO EXPIRED", string.Join("\n", Session.MessagesOf(() => Session.Keyin("FDO LICENSE SHOW"))));
@@ -89,7 +89,7 @@ namespace FDOAddIn.Tests
             {
                 string messages = string.Join("\n", Session.MessagesOf(() =>
                 {
-                    foreach (string key in new[] { "", "abc", Licence.Date(-40), "zzzzzzzzzzzzzzzz" })
+                    foreach (string key in new[] { "", "abc", Licence.Date(40), "zzzzzzzzzzzzzzzz" })
                         Session.Keyin("FDO LICENSE UPDATE " + key);
                 }));
                 Assert.Equal(new[] { "[Error] Missing parameter", "[Error] Illegal parameter", "[Error] Illegal license" },

@@ -160,8 +160,10 @@ namespace FDOAddIn.Tests
             }
         }
 
-        /// <summary>A date days from today in the form the add-in stores a trial (past dates only in tests).</summary>
-        public static string Date(int days) => DateTime.Today.AddDays(days).ToString("ffffMM78yyffddmm");
+        /// <summary>The stored value of a trial that ended daysAgo days before today: only a date
+        /// before today, so no value it gives passes the trial check.</summary>
+        public static string Date(int daysAgo) => daysAgo >= 1 ? DateTime.Today.AddDays(-daysAgo).ToString("ffffMM78yyffddmm")
+            : throw new ArgumentOutOfRangeException(nameof(daysAgo), "a trial that ended at least one day ago");
     }
 
     /// <summary>FGF geometry (little-endian ints and doubles, as FDO writes it) and SQLite files.</summary>
