@@ -189,14 +189,14 @@ namespace FDOAddIn.Common
                             textBox_MapName.Text = map.MapName;
 
                             // Append new item to map list
-                            ComboboxItem item = (ComboboxItem)comboBox_MapList.Items[0];
+                            ComboboxItem item = comboBox_MapList.Items.Count > 0 ? (ComboboxItem)comboBox_MapList.Items[0] : null;
                             ComboboxItem item2 = new ComboboxItem();
                             // The text "Untitled" makes comboBox_MapList_SelectedIndexChanged
                             // return early, so the instant map built here is not replaced by a
                             // file load. The non-empty Value marks the entry to be replaced later.
                             item2.Text = Path.GetFileName("Untitled");
                             item2.Value = "Make sure this one is replaced";
-                            if (item.Value.Length > 0)  // replace the old connection
+                            if (item != null && item.Value.Length > 0)  // replace the old connection
                                 comboBox_MapList.Items[0] = item2;
                             else
                                 comboBox_MapList.Items.Insert(0, item2);
@@ -244,13 +244,13 @@ namespace FDOAddIn.Common
             int i = IsFileInMaplist(fileName);
             if (i < 0)
                 {
-                ComboboxItem item = (ComboboxItem)comboBox_MapList.Items[0];
+                ComboboxItem item = comboBox_MapList.Items.Count > 0 ? (ComboboxItem)comboBox_MapList.Items[0] : null;
                 ComboboxItem item2 = new ComboboxItem();
                 item2.Text = Path.GetFileName(fileName);
-                // The trailing backslash lets the path be rebuilt later as Value + Text, e.g.
-                // "C:\maps\" + "a.xml".
-                item2.Value = Path.GetDirectoryName(fileName) + "\\";
-                if (item.Value.Length > 0)  // replace the old connection
+                // The trailing separator lets the path be rebuilt later as Value + Text, e.g.
+                // "/maps/" + "a.xml".
+                item2.Value = Path.GetDirectoryName(fileName) + Path.DirectorySeparatorChar;
+                if (item != null && item.Value.Length > 0)  // replace the old connection
                     comboBox_MapList.Items[0] = item2;
                 else
                     comboBox_MapList.Items.Insert(0, item2);
@@ -258,7 +258,8 @@ namespace FDOAddIn.Common
                 i = 0;
                 }
             // Loading happens in comboBox_MapList_SelectedIndexChanged, raised by this assignment,
-            // not in this method.
+            // not in this method; an entry already selected is deselected first so that it loads.
+            if (comboBox_MapList.SelectedIndex == i) comboBox_MapList.SelectedIndex = -1;
             comboBox_MapList.SelectedIndex = i;
             }
 

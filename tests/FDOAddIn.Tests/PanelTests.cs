@@ -54,6 +54,13 @@ namespace FDOAddIn.Tests
             });
         }
 
+        /// <summary>Open Map: the panel's button, then the path typed into the file dialog and Open.</summary>
+        void OpenMap(string file) => Ui.Answer<Form>(() => F<ToolStripButton>("toolStripButton_OpenMap").PerformClick(), f =>
+        {
+            f.Controls.OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            f.AcceptButton.PerformClick();
+        });
+
         [Fact]
         public void OpensAMicroStationMapAndATopocadMap()
         {
@@ -62,11 +69,17 @@ namespace FDOAddIn.Tests
             Assert.Equal(new[] { "Pts", "Roads", "Parcels" }, Items);
             Assert.Equal("world", F<TextBox>("textBox_MapName").Text);
 
+            // Maps outside the map list, each opened while the list's first entry is selected.
+            OpenMap(MsMap(Session.NewDir(), "other.xml", World, Layer("Others", "Line", "roads", "<query>kind = 2</query>")));
+            Assert.Equal(new[] { "Others" }, Items);
+            ReadButton();
+            Assert.Equal(new[] { "Others:Line:4" }, Rows());
+
             string topocad = Session.NewDir() + "topocad.xml";
             File.WriteAllText(topocad, "<fdo_maps><fdo_map name='T1'><fdo_layers><fdo_layer name='Main roads' sql='kind = 1' lineweight='10'>"
                 + "<fdo_datasource name='roads' types='2|5'><fdo_connection name='tc' provider='OSGeo.SQLite.3.8'><File>" + World + "</File></fdo_connection>"
                 + "</fdo_datasource></fdo_layer></fdo_layers></fdo_map></fdo_maps>");
-            Session.Do(() => panel.LoadMapFromFile(topocad));
+            OpenMap(topocad);
             Assert.Equal(new[] { "Main roads" }, Items);
             MapLayer layer = Globals.ActiveMap.GetItem(0);
             Assert.Equal(("T1", "roads", MapLayerType.Line, "kind = 1", 2), (Globals.ActiveMap.MapName, layer.FeatureName, layer.LayerType, layer.Query, layer.Weight));
@@ -76,17 +89,24 @@ namespace FDOAddIn.Tests
         [Fact]
         public void ConnectMakesAnInstantMapOfTheFeatureClasses()
         {
-            _ = WorldMap; // the world map in the panel's map list
-            Open();
-            Ui.Answer<FrmConnect>(() => F<ToolStripButton>("toolStripButton_OpenDataSource").PerformClick(), f =>
+            // A new user's state: no map in the map list folder.
+            Session.Do(() => DgnHelper.AddConfigurationVariable("FDO_MAP_LIST_DIR", Session.NewDir()));
+            try
             {
-                Ui.Set(f, "textBox_File", World);
-                Ui.Click(f, "button_OK");
-            });
+                Open();
+                Ui.Answer<FrmConnect>(() => F<ToolStripButton>("toolStripButton_OpenDataSource").PerformClick(), f =>
+                {
+                    Ui.Set(f, "textBox_File", World);
+                    Ui.Click(f, "button_OK");
+                });
+            }
+            finally { Session.Do(() => DgnHelper.AddConfigurationVariable("FDO_MAP_LIST_DIR", Session.Maps)); }
             Assert.Equal("Instant Map", Globals.ActiveMap.MapName);
             Assert.Equal(new[] { "points", "roads", "parcels", "things" }, Items);
             Assert.Equal(MapLayerType.Polygon, Globals.ActiveMap.FindClass("parcels").LayerType);
             Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo(Globals.INSTANT_CONNECTION_NAME).GetParameter("File"));
+            ReadButton();
+            Assert.Contains("parcels:ShapeWithHoles:1", Rows());
         }
 
         [Fact]
