@@ -519,12 +519,9 @@ namespace FDOAddIn.Common
             // Remove the original copy of the dragged item.
             listView_Features.Items.Remove(draggedItem);
 
-            // Without AutoIncrementColor, the new order reaches the layers only when the map is
-            // saved.
-            if (Globals.AutoIncrementColor)
-                {
-                SortLayersByList(true);
-                }
+            // The map's layers follow the new order at once, so each row's index is its layer's.
+            SortLayersByList(Globals.AutoIncrementColor);
+            Globals.ActiveMap.SortMapLayers();
             }
 
         private void button_Load_Click(object sender, EventArgs e)

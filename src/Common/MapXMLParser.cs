@@ -196,16 +196,18 @@ namespace FDOAddIn.Common
 				map.Reset();
 				foreach (MapLayer layer in map)
 				{
+					if (!layer.IsSelected && !saveAll)
+						continue;
 					string mascColor;
 					if (DgnHelper.GetColorTypeFromRawColor(layer.Color) == ColorType.Indexed)
 					{
-						// Indexed colours store the index with a zero RGB. Other colours are read
-						// as an ARGB integer, e.g. 0xFF8000 gives [255,128,0].
+						// Indexed colours store the index with a zero RGB. Other colours are
+						// written as their RGB, e.g. #FF8000 gives [255,128,0].
 						mascColor = string.Format("0,1,{0}:[0,0,0]:\\\\\\", layer.Color);
 					}
 					else
 					{
-						Color c = Color.FromArgb(layer.Color);
+						Color c = DgnHelper.GetSystemColorFromRawColor(layer.Color);
 						mascColor = string.Format("0,2,0:[{0},{1},{2}]:\\\\\\", c.R, c.G, c.B);
 					}
 

@@ -152,14 +152,14 @@ namespace FDOAddIn.Common
 
         elementNumber = 0;
 
-        // In raw mode no level, symbology or creator set-up is done, and no attributes are read
-        // per feature, so elmAttrs stays null.
+        // In raw mode no level or symbology set-up is done, and no attributes are read per
+        // feature, so elmAttrs stays null.
         if (!Globals.RawRead)
         {
           DgnHelper.CreateLevel(mapLayer, true);
           mapLayer.InitSymbology(outputModel);
-          ElementCreator.Initiate(outputModel, mapLayer);
         }
+        ElementCreator.Initiate(outputModel, mapLayer);
         /// WriteGeometry Initialisering Sektion -- slut-
 
         ClassDefinition currClassDef = (ClassDefinition)rdr.GetClassDefinition();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using FDOAddIn.Common;
+using FDOAddIn.MS32;
 using OSGeo.FDO.Connections;
 using Xunit;
 using static FDOAddIn.Tests.Data;
@@ -94,11 +95,13 @@ namespace FDOAddIn.Tests
             var map = new Map(WorldMap, null);
             map.GetItem(1).Query = "kind = 1";
             map.GetItem(1).Weight = 2;
+            map.GetItem(1).Color = DgnHelper.GetRawColorFromString("#FF0000");
+            map.GetItem(2).IsSelected = false; // unticked: a "selected layers only" save leaves it out
             Globals.ActiveMap = map;
             string dir = Session.NewDir();
             new MS_MapXMLParser().SaveAsXML(map, dir + "ms.xml", true);
             new Topocad_MapXMLParser().SaveAsXML(map, dir + "topocad.xml", true);
-            new MapXMLParser().SaveAsElementTemplate(map, dir + "template.xml", true);
+            new MapXMLParser().SaveAsElementTemplate(map, dir + "template.xml", false);
 
             Func<Map, string> describe = m => m.MapName + ": " + string.Join("; ", Enumerable.Range(0, m.NumberOfMapLayers()).Select(m.GetItem)
                 .Select(l => string.Join(",", l.LevelName, l.FeatureName, l.LayerType, l.Query, l.Weight, l.Color, m.GetConnectionInfo(l.ConnectionName).GetParameter("File"))));
@@ -106,8 +109,9 @@ namespace FDOAddIn.Tests
             Assert.Equal(describe(map), describe(new Map(dir + "topocad.xml", null)));
 
             var templates = XDocument.Load(dir + "template.xml").Descendants("NodeData").Where(n => (string)n.Attribute("allowChildren") == "false");
-            Assert.Equal(new[] { "Pts", "Roads", "Parcels" }, templates.Select(n => (string)n.Element("Levels").Element("Level").Element("Value")));
+            Assert.Equal(new[] { "Pts", "Roads" }, templates.Select(n => (string)n.Element("Levels").Element("Level").Element("Value")));
             Assert.Equal("2", (string)templates.ElementAt(1).Element("Weights").Element("Weight").Element("Value"));
+            Assert.Equal(@"0,2,0:[255,0,0]:\\\", (string)templates.ElementAt(1).Element("Colors").Element("Color").Element("Value"));
         }
 
         [Fact]

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FDOAddIn.Common;
 using FDOAddIn.MS32;
@@ -174,6 +175,19 @@ namespace FDOAddIn.Tests
             Session.Do(() => { list.Items[0].Selected = true; F<ToolStripMenuItem>("deleteMenuItem").PerformClick(); });
             Assert.Equal(new[] { "Streets", "Copy 1 of Streets", "Parcels" }, Items);
             Assert.Equal(3, Globals.ActiveMap.NumberOfMapLayers());
+
+            // Parcels dragged onto the first row, as the list's drag events bring it; Delete on its row.
+            Session.Do(() =>
+            {
+                var at = list.PointToScreen(new System.Drawing.Point(list.GetItemRect(0).Left + 2, list.GetItemRect(0).Top + 2));
+                var drag = new DragEventArgs(new DataObject(list.Items[2]), 0, at.X, at.Y, DragDropEffects.Move, DragDropEffects.Move);
+                foreach (string step in new[] { "OnDragOver", "OnDragDrop" })
+                    typeof(Control).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { drag });
+            });
+            Assert.Equal(new[] { "Parcels", "Streets", "Copy 1 of Streets" }, Items);
+            Session.Do(() => { list.Items[0].Selected = true; F<ToolStripMenuItem>("deleteMenuItem").PerformClick(); });
+            Assert.Equal(new[] { "Streets", "Copy 1 of Streets" }, Items);
+            Assert.Null(Globals.ActiveMap.FindItem("Parcels"));
         }
 
         [Fact]
@@ -181,18 +195,26 @@ namespace FDOAddIn.Tests
         {
             _ = WorldMap; // the world map in the panel's map list
             Open("world.xml");
+            Action<string, bool> setting = (box, ticked) => Ui.Answer<FrmSettings>(() => F<ToolStripButton>("toolStripButton_Settings").PerformClick(), f =>
+            {
+                Ui.Field<CheckBox>(f, box).Checked = ticked;
+                Ui.Click(f, "button_OK");
+            });
             try
             {
-                Ui.Answer<FrmSettings>(() => F<ToolStripButton>("toolStripButton_Settings").PerformClick(), f =>
-                {
-                    Ui.Field<CheckBox>(f, "checkBox_CreateLayersOnly").Checked = true;
-                    Ui.Click(f, "button_OK");
-                });
+                setting("checkBox_RawRead", true);
+                ReadButton();
+                Assert.Equal(new[] { "Default:Line:-", "Default:Line:-", "Default:Line:-", "Default:Line:-", "Default:Line:-", "Default:Line:-", "Default:Line:-",
+                    "Default:ShapeWithHoles:-", "Default:Shape:-" }, Rows());
+                Assert.DoesNotContain("level \"Parcels\"", Session.Host.DesignText());
+
+                setting("checkBox_RawRead", false);
+                setting("checkBox_CreateLayersOnly", true);
                 ReadButton();
                 Assert.Empty(Rows());
                 Assert.Contains("level \"Parcels\"", Session.Host.DesignText());
             }
-            finally { Globals.CreateLayersOnly = false; }
+            finally { Globals.CreateLayersOnly = Globals.RawRead = false; }
         }
 
         [Fact]
