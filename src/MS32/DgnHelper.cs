@@ -280,8 +280,8 @@ namespace FDOAddIn.MS32
                 // failure from here on is only reported to the message center and is not rethrown.
                 FileName = Globals.ActiveMap.GetConnectionInfo(mapLayer.ConnectionName).GetParameter("filename");
 
-                Attachment attach = Attaches.AddCoincident(FileName, RefModel, Description, 
-                    LogicalName, Save == 1);
+                Attachment attach = Attaches.AddCoincident(FileName, RefModel, LogicalName, 
+                    Description, Save == 1);
 
                 // Save is always 1 here, so the attachment is always put on the layer level and
                 // rewritten.
@@ -313,7 +313,6 @@ namespace FDOAddIn.MS32
                 string levelName = "_" + modelName;
                 Attachment attach = null;
                 LogicalName = modelName;
-                createLevel = false;
                 Level level = app.ActiveDesignFile.Levels.Find(levelName, null);
 
                 if (createLevel && level == null)

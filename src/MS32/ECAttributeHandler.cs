@@ -42,6 +42,7 @@ namespace FDOAddIn.MS32
             // Schema, class and property names are reduced with the same helper, and the original
             // text is kept as DisplayLabel.
             string name = Helper.MakeStringAlphaNumericOnly(schemaName, true);
+            SchemaName = name;
             SchemaMajorVersion = 1;
             SchemaMinorVersion = 0;
             
@@ -167,13 +168,13 @@ namespace FDOAddIn.MS32
         }
 
         /// <summary>
-        /// Uses the MapLayers to create a complete class list
+        /// Uses the MapLayers to create a complete class list; null gives no classes
         /// </summary>
         /// <param name="mapLayers"></param>
         public override void CreateClassDefinitions(ArrayList mapLayers = null)
         {
             int i = 0;
-            foreach (MapLayer ml in mapLayers)
+            foreach (MapLayer ml in mapLayers ?? new ArrayList())
             {
                 // whole map or only for this layer
                 if (Globals.UseAttributes == AttributesUsage.Always || 

@@ -205,9 +205,9 @@ namespace FDOAddIn.MS32
                 {
                     // Z is taken only for data with a Z axis. XY data is placed at Z 0.
                     if (geometry.Dimensionality == OSGeo.FDO.Common.Dimensionality.Dimensionality_XY)
-                        vertices[i] = app.Point3dFromXYZ(geometry[i].X, geometry[i].Y, 0);
+                        vertices[i] = app.Point3dFromXYZ(DgnHelper.MU2UOR_X(geometry[i].X), DgnHelper.MU2UOR_Y(geometry[i].Y), 0);
                     else
-                        vertices[i] = app.Point3dFromXYZ(geometry[i].X, geometry[i].Y, geometry[i].Z);
+                        vertices[i] = app.Point3dFromXYZ(DgnHelper.MU2UOR_X(geometry[i].X), DgnHelper.MU2UOR_Y(geometry[i].Y), DgnHelper.MU2UOR(geometry[i].Z));
                 }
 
                 element = app.CreateLineElement1(createElementTemplate, vertices);
@@ -402,18 +402,18 @@ namespace FDOAddIn.MS32
                 double temp = 0.0;
 
                 // point 1
-                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : arc.StartPosition.Z;
+                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : DgnHelper.MU2UOR(arc.StartPosition.Z);
                 // The arc is defined by the three points it passes through: start, middle and end.
                 // XY data gets Z 0.
-                beginPt = app.Point3dFromXYZ(arc.StartPosition.X, arc.StartPosition.Y, temp);
+                beginPt = app.Point3dFromXYZ(DgnHelper.MU2UOR_X(arc.StartPosition.X), DgnHelper.MU2UOR_Y(arc.StartPosition.Y), temp);
 
                 // point 2
-                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : arc.MidPoint.Z;
-                midPt = app.Point3dFromXYZ(arc.MidPoint.X, arc.MidPoint.Y, temp);
+                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : DgnHelper.MU2UOR(arc.MidPoint.Z);
+                midPt = app.Point3dFromXYZ(DgnHelper.MU2UOR_X(arc.MidPoint.X), DgnHelper.MU2UOR_Y(arc.MidPoint.Y), temp);
 
                 // point 3
-                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : arc.EndPosition.Z;
-                endPt = app.Point3dFromXYZ(arc.EndPosition.X, arc.EndPosition.Y, temp);
+                temp = (arc.Dimensionality == Dimensionality.Dimensionality_XY) ? 0 : DgnHelper.MU2UOR(arc.EndPosition.Z);
+                endPt = app.Point3dFromXYZ(DgnHelper.MU2UOR_X(arc.EndPosition.X), DgnHelper.MU2UOR_Y(arc.EndPosition.Y), temp);
 
                 element = app.CreateArcElement3(createElementTemplate, ref beginPt, ref midPt, ref endPt);
             }

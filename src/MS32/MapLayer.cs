@@ -43,17 +43,16 @@ namespace FDOAddIn.MS32
                 TableName = featureName;
                 // Check schema name
                 string[] ss = featureName.Split('~');
-                // Only a name with exactly two '~' separators gets a schema. For example, "S~T~x"
-                // gives schema S and table T, and the third part is dropped. Any other name, such
-                // as "S~T", stays whole as the table name.
-                if (ss.Count() == 3)
+                // Only a name with exactly one '~' separator gets a schema. For example, "S~T"
+                // gives schema S and table T. Any other name stays whole as the table name.
+                if (ss.Count() == 2)
                 {
                     SchemaName = ss[0];
                     TableName = ss[1];
                 }
 
                 // A level name is derived only while none is set, so a later FeatureName change
-                // keeps the first derived level. For example, "S~T~x" with UseSchemaName gives
+                // keeps the first derived level. For example, "S~T" with UseSchemaName gives
                 // level "S.T".
                 if (LevelName == null || LevelName.Length == 0)
                 {

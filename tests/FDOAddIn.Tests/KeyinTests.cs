@@ -33,6 +33,11 @@ namespace FDOAddIn.Tests
             });
             Assert.Equal(new[] { "Parcels:ShapeWithHoles:1", "Parcels:Shape:2" }, Rows());
 
+            // schema~table: the table names the unnamed layer's level and its attribute class
+            Assert.Equal(new[] { "points:Line:1", "points:Line:2" }, Read(new Map(MsMap(Session.NewDir(), "schema.xml", World, Layer("", "Point", "Default~points")), null)));
+            Assert.Contains("    ec points id=", Session.Host.DesignText());
+            Session.Do(() => new ECAttributeHandler().CreateClassDefinitions());
+
             Globals.ActiveMap = null;
             Assert.Equal("[Error] This command requires an activ map", Messages("FDO READ"));
         }

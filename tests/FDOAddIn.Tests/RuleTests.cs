@@ -46,6 +46,19 @@ namespace FDOAddIn.Tests
         }
 
         [Fact]
+        public void AttachedModelGoesOnItsOwnLevel()
+        {
+            Session.Do(() =>
+            {
+                Session.Host.NewDesign();
+                Assert.True(FDOAddIn.MS32.DgnHelper.AttachModel("other.dgn", "Roads", true));
+            });
+            string design = Session.Host.DesignText();
+            Assert.Contains("level \"_Roads\"", design);
+            Assert.Contains("attachment \"other.dgn\" model=\"Roads\" logical=\"Roads\" description=\"FDO model reference\" level=\"_Roads\"", design);
+        }
+
+        [Fact]
         public void LayerGeometryPreferenceKeepsOnlyItsKinds()
         {
             var map = new Map(MsMap(Session.NewDir(), "prefer.xml", World, Layer("P", "Mixed", "things", "", " prefered_type='Point'")
