@@ -88,9 +88,9 @@ namespace FDOAddIn.Common
                 // We get only MicroStation layer defintion files
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                 // The path is built by plain concatenation, so FDO_MAP_LIST_DIR must end with a
-                // separator. Every *.xml file there must load as XML, since nothing here catches a
-                // load error.
-                doc.Load(mapListDirectory + fi.Name);
+                // separator. A *.xml file there that does not load as XML is left out.
+                try { doc.Load(mapListDirectory + fi.Name); }
+                catch (System.Xml.XmlException) { continue; }
                 if (MapXMLParser.GetXMLProvider(doc) != XmlProvider.MicroStation)
                     continue;
 
@@ -139,6 +139,7 @@ namespace FDOAddIn.Common
             {
             // Clears the flag so the panel can be opened again.
             Globals.IsFdoFormOpen = false;
+            base.OnFormClosed(e);
             }
 
         private void toolStripButton_OpenDataSource_Click(object sender, EventArgs e)
@@ -159,9 +160,9 @@ namespace FDOAddIn.Common
                 // Read default connection from config, must have "Provider:Connect String"
                 else if (DgnHelper.IsCfgVariableDefined("FDO_DEFAULT_CONNECT"))
                     {
-                    // Every colon splits the value, and only the first two parts are used. For
-                    // example, "A:B:C" gives provider "A", connect string "B", and drops "C".
-                    string[] setting = DgnHelper.GetCfgVariable("FDO_DEFAULT_CONNECT", false).Split(':');
+                    // The first colon splits the value: "A:B:C" gives provider "A" and connect
+                    // string "B:C", so a drive letter in the connect string stays.
+                    string[] setting = DgnHelper.GetCfgVariable("FDO_DEFAULT_CONNECT", false).Split(new[] { ':' }, 2);
                     connectInfo = new ConnectionInfo("Instant Connection");
                     connectInfo.Provider = setting[0];
                     if (setting.Length > 1)
@@ -468,11 +469,11 @@ namespace FDOAddIn.Common
             // Confirm that the mouse pointer is not over the dragged item.
             if (targetIndex > -1)
                 {
-                // Determine whether the mouse pointer is to the left or
-                // the right of the midpoint of the closest item and set
+                // Determine whether the mouse pointer is above or below
+                // the midpoint of the closest item (rows are stacked in the Details view) and set
                 // the InsertionMark.AppearsAfterItem property accordingly.
                 Rectangle itemBounds = listView_Features.GetItemRect(targetIndex);
-                if (targetPoint.X > itemBounds.Left + (itemBounds.Width / 2))
+                if (targetPoint.Y > itemBounds.Top + (itemBounds.Height / 2))
                     {
                     listView_Features.InsertionMark.AppearsAfterItem = true;
                     }
@@ -505,7 +506,7 @@ namespace FDOAddIn.Common
                 return;
                 }
 
-            // If the insertion mark is to the right of the item with
+            // If the insertion mark is below the item with
             // the closest bounds, paste dragged item after the closest item.
             if (listView_Features.InsertionMark.AppearsAfterItem == true) targetIndex++;
 

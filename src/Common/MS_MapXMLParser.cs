@@ -49,10 +49,12 @@ namespace FDOAddIn.Common
                     if (node != null)
                     {
                         MapLayer mapLayer = this.GetMapLayer(node);
+                        // A map_layer without child nodes gives no layer and is passed over.
+                        if (mapLayer == null) continue;
                         // The default priority is the layer's position in document order, counted
                         // across every matching map. An explicit priority child read inside
-                        // GetMapLayer is set after this, so it takes precedence.
-                        mapLayer.Priority = i;
+                        // GetMapLayer takes precedence; 0, which SaveAsXML leaves out, counts as none.
+                        if (mapLayer.Priority == 0) mapLayer.Priority = i;
                         mapLayers.Add(mapLayer);
                     }
                 }
@@ -506,9 +508,13 @@ namespace FDOAddIn.Common
                     {
                         case "fillcolor":
                             mapLayer.FillColor = (childNode.InnerText.Length > 0 ? DgnHelper.GetRawColorFromString(childNode.InnerText) : 0);
-                            // A layer counts as filled only when polygon_style holds a fillcolor.
-                            // Otherwise FillType stays None, as set in GetMapLayer.
+                            // A fillcolor makes the layer filled, as Outline unless a filltype
+                            // after it (as SaveAsXML writes it) names the type. Without either,
+                            // FillType stays None, as set in GetMapLayer.
                             mapLayer.FillType = FillType.Outline;
+                            break;
+                        case "filltype":
+                            mapLayer.FillType = (FillType)Enum.Parse(typeof(FillType), childNode.InnerText);
                             break;
                     }
                 }
@@ -807,6 +813,7 @@ namespace FDOAddIn.Common
                         {
                             XElement attributeElement = new XElement("attribute",
                                 MapXMLParser.AttributeOrNull("name", mapLayer.Attributes[i].Name),
+                                MapXMLParser.AttributeOrNull("data_type", mapLayer.Attributes[i].Type.ToString()),
                                 MapXMLParser.AttributeOrNull("pick_list", mapLayer.Attributes[i].PickListName)
                             );
 

@@ -207,11 +207,11 @@ namespace FDOAddIn.Common
 		/// <returns>True if all connections are open</returns>
 		public bool OpenAllConnections()
 		{
-			bool success = false;
+			bool success = true;
 			try
 			{
 				// An exception stops the loop, and connections after the failing one stay
-				// unopened.
+				// unopened. DGN connections count as open.
 				for (int i = 0; i < Connections.Count; i++)
 				{
 					ConnectionInfo conInfo = Connections.ElementAt(i).Value;
@@ -226,13 +226,14 @@ namespace FDOAddIn.Common
 					if (!conInfo.IsDgnProvider())
 					{
 						conInfo.Connect();
-						success = conInfo.OpenConnection();
+						success &= conInfo.OpenConnection();
 					}
 				}
 			}
 			catch (Exception e)
 			{
 				DgnHelper.ShowMessage(MessagePriority.Error, "OpenAllConnections: " + e.Message);
+				success = false;
 			}
 
 			return success;

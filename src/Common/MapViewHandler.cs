@@ -19,6 +19,8 @@ namespace FDOAddIn.Common
 		/// </summary>
 		static MapViewHandler()
 		{
+			// An empty list stays when the file is missing or holds no views.
+			MapViews = new ArrayList();
 			LoadMapViews();
 		}
 
@@ -78,9 +80,11 @@ namespace FDOAddIn.Common
 
 			try
 			{
-				if (DgnHelper.IsCfgVariableDefined("FDO_MAP_DIR"))
+				// The file LoadMapViews reads: FDO_DEFAULT_MAPVIEW, else FdoMapViews.xml in FDO_MAP_LIST_DIR.
+				if (DgnHelper.IsCfgVariableDefined("FDO_DEFAULT_MAPVIEW") || DgnHelper.IsCfgVariableDefined("FDO_MAP_LIST_DIR"))
 				{
-					path = DgnHelper.GetCfgVariable("$(FDO_MAP_DIR)", true) + "FdoMapViews.xml";
+					path = DgnHelper.IsCfgVariableDefined("FDO_DEFAULT_MAPVIEW") ? DgnHelper.GetCfgVariable("$(FDO_DEFAULT_MAPVIEW)", true)
+						: DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true) + "FdoMapViews.xml";
 					if (!File.Exists(path))
 					{
 						DgnHelper.ShowMessage(MessagePriority.Error, "Cannot find the file " + path);
@@ -155,7 +159,7 @@ namespace FDOAddIn.Common
 						if (mapView != null)
 						{
 							MapView filter = GetMapView(mapView);
-							MapViews.Add(filter);
+							if (filter != null) MapViews.Add(filter);
 						}
 					}
 				}
@@ -177,8 +181,7 @@ namespace FDOAddIn.Common
 					viewFilter = new MapView();
 					System.Globalization.NumberFormatInfo nf = new System.Globalization.NumberFormatInfo();
 					nf.NumberDecimalSeparator = ".";
-					// A missing attribute throws here. The view is still returned with the fields
-					// read so far, and it is added to the list.
+					// A missing attribute throws here, and no view is returned.
 					viewFilter.Name = node.Attributes["name"].Value;
 					// A value that fails to parse leaves its field at 0.
 					if (double.TryParse(node.Attributes["center_x"].Value, System.Globalization.NumberStyles.Float, nf, out num))
@@ -200,6 +203,7 @@ namespace FDOAddIn.Common
 			catch (Exception e)
 			{
 				DgnHelper.ShowMessage(MessagePriority.Error, "GetMapView: " + e.Message);
+				viewFilter = null;
 			}
 
 			return viewFilter;

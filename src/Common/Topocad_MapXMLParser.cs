@@ -30,6 +30,8 @@ namespace FDOAddIn.Common
           if (layerNode != null)
           {
             MapLayer mapLayer = this.GetMapLayer(layerNode);
+            // A layer node without child nodes gives no layer and is passed over.
+            if (mapLayer == null) continue;
             // Priority follows document order and starts at 0.
             mapLayer.Priority = i;
             mapLayers.Add(mapLayer);
@@ -125,13 +127,13 @@ namespace FDOAddIn.Common
         connections.Clear();
 
         // "//" finds connections at any depth under the map. When names repeat, the first
-        // occurrence is kept.
+        // occurrence is kept; one without child nodes has no name and is passed over.
         XmlNodeList xnl = xml.SelectNodes("//fdo_map[@name='" + mapName + "']//fdo_connection");
 
         for (int i = 0; i < xnl.Count; i++)
         {
           XmlNode child = xnl.Item(i);
-          if (!connections.ContainsKey(this.GetConnectionName(child)))
+          if (this.GetConnectionName(child) != null && !connections.ContainsKey(this.GetConnectionName(child)))
           {
             ConnectionInfo ci = this.GetConnectionInfo(child);
             // A stored password is added as the "Password" parameter. GetConnectString is called
@@ -545,10 +547,11 @@ namespace FDOAddIn.Common
       byte i;
       MapLayerType lt = MapLayerType.Mixed;
       // Codes are separated by '|' and each must be an integer, or Convert throws. "1|4" gives
-      // Point, "1|2" gives Mixed, and unrecognised codes are skipped.
+      // Point, "1|2" gives Mixed, and unrecognised codes are skipped, so "9|1" gives Point.
       string[] values = types.Split('|');
 
       int typeOfEntity = 0;
+      int known = 0;
       for (i = 0; i < values.Length; i++)
       {
         typeOfEntity = Convert.ToInt32(values[i]);
@@ -556,19 +559,19 @@ namespace FDOAddIn.Common
         {
           case 1:
           case 4:
-            lt = (i > 0 && lt != MapLayerType.Point ? MapLayerType.Mixed : MapLayerType.Point);
+            lt = (known++ > 0 && lt != MapLayerType.Point ? MapLayerType.Mixed : MapLayerType.Point);
             break;
           case 2:
           case 5:
           case 10:
           case 12:
-            lt = (i > 0 && lt != MapLayerType.Line ? MapLayerType.Mixed : MapLayerType.Line);
+            lt = (known++ > 0 && lt != MapLayerType.Line ? MapLayerType.Mixed : MapLayerType.Line);
             break;
           case 3:
           case 6:
           case 11:
           case 13:
-            lt = (i > 0 && lt != MapLayerType.Polygon ? MapLayerType.Mixed : MapLayerType.Polygon);
+            lt = (known++ > 0 && lt != MapLayerType.Polygon ? MapLayerType.Mixed : MapLayerType.Polygon);
             break;
           default:
             continue;

@@ -84,6 +84,11 @@ namespace FDOAddIn.Tests
             Globals.ActiveMap = map;
             Session.Keyin("FDO CONNECT");
             Assert.Equal(ConnectionState.ConnectionState_Open, map.GetConnectionInfo("db").FDOConnection.ConnectionState);
+            // A second connection whose file is gone: not all connections open.
+            var gone = new ConnectionInfo("gone") { Provider = "OSGeo.SQLite.3.8" };
+            gone.SetConnectString("File=" + Session.Dir + "/gone.sqlite");
+            map.AddConnection(gone);
+            Session.Do(() => Assert.False(map.OpenAllConnections()));
             map.CloseAllConnections();
             Globals.ActiveMap = null;
             Assert.Equal("[Error] This command requires an activ map", Messages("FDO CONNECT"));
@@ -97,6 +102,9 @@ namespace FDOAddIn.Tests
             map.GetItem(1).Weight = 2;
             map.GetItem(1).Color = DgnHelper.GetRawColorFromString("#FF0000");
             map.GetItem(2).IsSelected = false; // unticked: a "selected layers only" save leaves it out
+            map.GetItem(1).Priority = 5;
+            map.GetItem(1).Attributes.Add(new ElementAttribute("kind", null, AttributeType.Int));
+            map.GetItem(2).FillType = FillType.Opaque;
             Globals.ActiveMap = map;
             string dir = Session.NewDir();
             new MS_MapXMLParser().SaveAsXML(map, dir + "ms.xml", true);
@@ -107,6 +115,8 @@ namespace FDOAddIn.Tests
                 .Select(l => string.Join(",", l.LevelName, l.FeatureName, l.LayerType, l.Query, l.Weight, l.Color, m.GetConnectionInfo(l.ConnectionName).GetParameter("File"))));
             Assert.Equal(describe(map), describe(new Map(dir + "ms.xml", null)));
             Assert.Equal(describe(map), describe(new Map(dir + "topocad.xml", null)));
+            var ms = new Map(dir + "ms.xml", null);
+            Assert.Equal((5, AttributeType.Int, FillType.Opaque), (ms.GetItem(1).Priority, ms.GetItem(1).Attributes[0].Type, ms.GetItem(2).FillType));
 
             var templates = XDocument.Load(dir + "template.xml").Descendants("NodeData").Where(n => (string)n.Attribute("allowChildren") == "false");
             Assert.Equal(new[] { "Pts", "Roads" }, templates.Select(n => (string)n.Element("Levels").Element("Level").Element("Value")));

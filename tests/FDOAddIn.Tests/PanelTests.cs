@@ -85,6 +85,15 @@ namespace FDOAddIn.Tests
             MapLayer layer = Globals.ActiveMap.GetItem(0);
             Assert.Equal(("T1", "roads", MapLayerType.Line, "kind = 1", 2), (Globals.ActiveMap.MapName, layer.FeatureName, layer.LayerType, layer.Query, layer.Weight));
             Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo(layer.ConnectionName).GetParameter("File"));
+
+            // Layers and connections without child nodes are passed over, in either format.
+            File.WriteAllText(topocad, File.ReadAllText(topocad).Replace("<fdo_layers>", "<fdo_layers><fdo_layer name='Empty'/>"
+                + "<fdo_layer name='Unset'><fdo_datasource name='roads' types='2'><fdo_connection name='none'/></fdo_datasource></fdo_layer>"));
+            OpenMap(topocad);
+            Assert.Equal(new[] { "Unset", "Main roads" }, Items);
+            Assert.Equal(World, Globals.ActiveMap.GetConnectionInfo(Globals.ActiveMap.GetItem(1).ConnectionName).GetParameter("File"));
+            OpenMap(MsMap(Session.NewDir(), "bare.xml", World, "<map_layer name='Bare' type='Line'/>" + Layer("Others", "Line", "roads")));
+            Assert.Equal(new[] { "Others" }, Items);
         }
 
         [Fact]
@@ -236,6 +245,14 @@ namespace FDOAddIn.Tests
             });
             Assert.Equal(new[] { "East", "West" }, views.Items.Cast<object>().Select(o => o.ToString()));
             Assert.Contains("name=\"West\" center_y=\"100\" center_x=\"150\" buffer=\"50\"", File.ReadAllText(Session.Maps + "FdoMapViews.xml"));
+
+            // Saved to the file FDO_DEFAULT_MAPVIEW names, which the views are loaded from.
+            string other = Session.NewDir() + "views.xml";
+            File.WriteAllText(other, "<fdo_map_views/>");
+            Session.Do(() => DgnHelper.AddConfigurationVariable("FDO_DEFAULT_MAPVIEW", other));
+            try { Session.Do(MapViewHandler.SaveMapViews); }
+            finally { Session.Do(() => DgnHelper.AddConfigurationVariable("FDO_DEFAULT_MAPVIEW", Session.Maps + "FdoMapViews.xml")); }
+            Assert.Contains("name=\"West\"", File.ReadAllText(other));
         }
     }
 }
