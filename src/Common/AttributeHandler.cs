@@ -269,7 +269,8 @@ namespace FDOAddIn.Common
                     }
                     // A name already present in propertyValues is not added again. Earlier
                     // entries, including duplicates within attributeList, keep their first value.
-                    if (propertyValues.FindItem(attr.Name) == null)
+                    // A null value or an unhandled type gives no property value and adds nothing.
+                    if (propertyValue != null && propertyValues.FindItem(attr.Name) == null)
                     {
                         // Can not add twice, because it seems propertyValues delete both on adding!
                         propertyValues.Add(propertyValue);

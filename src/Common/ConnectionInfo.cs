@@ -108,8 +108,9 @@ namespace FDOAddIn.Common
                     // Try to get the password
                     string password = Helper.GetPassword(Name);
 
-                    // Add password to dictionary
+                    // Add password to dictionary and to the string
                     AddParameter("Password", password);
+                    connectString += "Password=" + password + ";";
                 }
             }
 
@@ -132,10 +133,12 @@ namespace FDOAddIn.Common
             // Break the connection string and fill the dictionary with the parameters
             for (int i = 0; i < connParams.Length; i++)
             {
-                var paramValue = connParams[i].Split('=');
+                // Only the first '=' splits, so a value may itself hold '='.
+                var paramValue = connParams[i].Split(new[] { '=' }, 2);
 
-                // Pairs with an empty name or empty value are left out of the dictionary.
-                if (paramValue[0].Length > 0 && paramValue[1].Length > 0)
+                // Pairs with an empty name or empty value, and segments without '=', are left out
+                // of the dictionary.
+                if (paramValue.Length == 2 && paramValue[0].Length > 0 && paramValue[1].Length > 0)
                     AddParameter(paramValue[0].Trim(' '), paramValue[1].Trim(' '));
             }
         }

@@ -66,7 +66,7 @@ namespace FDOAddIn.Common
                 AttributeType.Int,
                 AttributeType.Int,
                 AttributeType.Int,
-                AttributeType.Int,
+                AttributeType.Double,
                 AttributeType.String,
                 AttributeType.String,
                 AttributeType.String

@@ -21,7 +21,7 @@ namespace FDOAddIn.Common
     public ElementAttributeList(IReader fdoReader, ClassDefinition classDefinition)
     {
       // These values carry across loop iterations. They are assigned again only when a listed data
-      // type matches.
+      // type matches; a property of another type is skipped.
       string propValueStr = null;
       string propName = null;
       // Starts empty rather than null, so a class with no identity properties marks no primary
@@ -82,6 +82,11 @@ namespace FDOAddIn.Common
                 propValueStr = fdoReader.GetDateTime(i).ToString();
                 valueType = AttributeType.Date;
                 break;
+
+              // The reader has no getter for the other types (Boolean, Byte, Single ...), so they
+              // are skipped rather than given the previous property's value.
+              default:
+                continue;
             }
             ElementAttribute attribute = new ElementAttribute(propName, propValueStr, valueType);
             // The key match ignores case, unlike the name lookups below, which use ==.

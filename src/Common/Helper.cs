@@ -111,7 +111,7 @@ namespace FDOAddIn.Common
                 while(pos != -1) 
                 {
                   string uppercaseEncoding = output.Substring(pos + 3, 4);
-                  output = output.Replace(uppercaseEncoding, uppercaseEncoding.ToUpper());
+                  output = output.Substring(0, pos + 3) + uppercaseEncoding.ToUpper() + output.Substring(pos + 7);
                   int pos2 = pos + 3;
                   pos = output.IndexOf("__x", pos2);
                 }

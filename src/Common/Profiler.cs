@@ -34,6 +34,8 @@ namespace FDOAddIn.Common
                 // Calling this before StartTimer makes stopWatch null. The resulting exception is
                 // reported as an error.
                 stopWatch.Stop();
+                if (!showResult)
+                    return;
                 // The time is cut to whole milliseconds, so 1234.9 ms shows as 00:00:01.2340000.
                 TimeSpan ts = TimeSpan.FromMilliseconds(stopWatch.ElapsedMilliseconds);
                 if (justDebugMessage)

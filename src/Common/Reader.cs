@@ -208,7 +208,7 @@ namespace FDOAddIn.Common
                   {
                     // RotationColumn may hold a fixed number instead of a column name. "45" gives
                     // every feature the rotation 45. Any other text is looked up as an attribute.
-                    if (!Double.TryParse(mapLayer.RotationColumn.Replace(',', '.'), out rotation))
+                    if (!Double.TryParse(mapLayer.RotationColumn.Replace(',', '.'), NumberStyles.Float, provider, out rotation))
                     {
                       string rotationStr = elmAttrs.GetAttributeValue(mapLayer.RotationColumn);
                       // A missing attribute value gives rotation 0. A comma decimal such as "12,5"
@@ -250,8 +250,9 @@ namespace FDOAddIn.Common
                 }
                 else
                 {
-                  // The feature is identified in the message by its first identity property.
-                  string id = elmAttrs.GetAttributeValue(currClassDef.IdentityProperties[0].Name);
+                  // The feature is identified in the message by its first identity property; in
+                  // raw mode its attributes are read for this message only.
+                  string id = (elmAttrs ?? new ElementAttributeList(rdr, currClassDef)).GetAttributeValue(currClassDef.IdentityProperties[0].Name);
                   DgnHelper.ShowMessage(MessagePriority.Error, "Cannot create element with ID: " + id, string.Empty, MessageAlert.None);
                 }
                 /// Add the Element -- end
