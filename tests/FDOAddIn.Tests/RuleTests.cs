@@ -3,6 +3,8 @@ using System;
 using System.Linq;
 using FDOAddIn.Common;
 using Microsoft.Win32;
+using OSGeo.FDO.Connections;
+using OSGeo.FDO.Connections.Capabilities;
 using Xunit;
 using static FDOAddIn.Tests.Data;
 
@@ -43,6 +45,33 @@ namespace FDOAddIn.Tests
             Assert.Contains("Arc level=\"Things\" color=bylevel weight=bylevel linestyle=bylevel points=(600,600,0) (650,650,0) (700,600,0)", design);
             Assert.Contains("Text text=\"P1\" textstyle=\"Standard\" height=2 ", design);
             Assert.Contains("Cell name=\"CELL1\" level=\"AsSymbol\" color=bylevel weight=bylevel linestyle=bylevel origin=(100,100,0) angle=90 ", design);
+
+            // A fixed rotation is read with '.' in any culture; a Boolean column after a text one
+            // gets no stale value; in raw read a point without its text is reported and the layer goes on.
+            string flags = Sqlite("CREATE TABLE geometry_columns(f_table_name TEXT, f_geometry_column TEXT, geometry_type INTEGER, coord_dimension INTEGER, srid INTEGER)",
+                "INSERT INTO geometry_columns VALUES('flags','geom',1,2,0)", "CREATE TABLE flags(id INTEGER PRIMARY KEY, name TEXT, ok BOOLEAN, geom BLOB)",
+                "INSERT INTO flags VALUES(1,'F1',1,@p0),(2,'F2',0,@p1)", Point(100, 100), Point(200, 200));
+            map = new Map(MsMap(Session.NewDir(), "turned.xml", flags, Layer("Turned", "Point", "flags",
+                "<entity_style><point_style><symbol>CELL1</symbol><rotation_column>45.5</rotation_column></point_style></entity_style>")), null);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                // The key-ins run on the UI thread under the caller's culture.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Equal(new[] { "Turned:Cell:1", "Turned:Cell:2" }, Read(map));
+                Assert.Contains("origin=(100,100,0) angle=45.5 ", Session.Host.DesignText());
+                Assert.Contains("ec flags id=\"1-1\" id=1 name=\"F1\"\n", Session.Host.DesignText().Replace("\r", ""));
+                Globals.RawRead = true;
+                var messages = Session.MessagesOf(() => Assert.Empty(Read(new Map(MsMap(Session.NewDir(), "raw.xml", World, Layer("AsText", "Point", "points",
+                    "<entity_style><text_style><text_column>name</text_column></text_style></entity_style>")), null))));
+                Assert.Contains("[Error] Cannot create element with ID: 2", messages);
+            }
+            finally
+            {
+                Globals.RawRead = false;
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(AttributeType.Double, ElementAttribute.GetTypeFromFDOType(OSGeo.FDO.Schema.DataType.DataType_Single));
         }
 
         [Fact]
@@ -115,6 +144,36 @@ namespace FDOAddIn.Tests
             System.IO.File.WriteAllText(topocad, "<fdo_maps><fdo_map name='S'><fdo_layers><fdo_layer name='R'><fdo_datasource name='roads' types='2'>"
                 + "<fdo_connection name='tests.source' provider='OSGeo.SQLite.3.8'><File>" + World + "</File></fdo_connection></fdo_datasource></fdo_layer></fdo_layers></fdo_map></fdo_maps>");
             Assert.Equal("s3cret!", new Map(topocad, null).GetConnectionInfo("tests.source").GetParameter("Password"));
+
+            // A provider that asks for a password: the stored one is in the string built.
+            var manager = ConnectionHandler.FDOManager;
+            try
+            {
+                ConnectionHandler.FDOManager = new Secured();
+                var secured = new ConnectionInfo("tests.source") { Provider = "Acme.Secured.1.0" };
+                secured.AddParameter("Service", "db");
+                Assert.Equal("Service=db;Password=s3cret!;", secured.GetConnectString());
+            }
+            finally { ConnectionHandler.FDOManager = manager; }
+        }
+
+        /// <summary>A provider whose one connection property is a password.</summary>
+        class Secured : OSGeo.FDO.IConnectionManager, IConnection, IConnectionInfo, IConnectionPropertyDictionary
+        {
+            public IConnection CreateConnection(string provider) => this;
+            public ConnectionState ConnectionState => ConnectionState.ConnectionState_Closed;
+            public string ConnectionString { get; set; }
+            public ConnectionState Open() => throw new NotSupportedException();
+            public void Close() { }
+            public IConnectionInfo ConnectionInfo => this;
+            public OSGeo.FDO.Commands.ICommand CreateCommand(OSGeo.FDO.Commands.CommandType type) => throw new NotSupportedException();
+            public ICommandCapabilities CommandCapabilities => null;
+            public IConnectionCapabilities ConnectionCapabilities => null;
+            public IGeometryCapabilities GeometryCapabilities => null;
+            public ISchemaCapabilities SchemaCapabilities => null;
+            public IConnectionPropertyDictionary ConnectionProperties => this;
+            public string[] PropertyNames => new[] { "Password" };
+            public string GetLocalizedName(string name) => name;
         }
 
         [Fact]
@@ -123,6 +182,8 @@ namespace FDOAddIn.Tests
             var first = new ConnectionInfo("db") { Provider = "OSGeo.SQLite.3.8" };
             first.SetConnectString(" File = a.sqlite ;;Empty=;");
             Assert.Equal("File=a.sqlite;", first.GetConnectString());
+            first.SetConnectString("File=/d/a=b.sqlite;NoValue;");
+            Assert.Equal("File=/d/a=b.sqlite;", first.GetConnectString());
             first.AddParameter("FILE", "b.sqlite");
             Assert.Equal("b.sqlite", first.GetParameter("file"));
             Assert.Single(first.ConnectionParams);
