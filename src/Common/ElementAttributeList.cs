@@ -56,6 +56,11 @@ namespace FDOAddIn.Common
                 valueType = AttributeType.String;
                 break;
 
+              case OSGeo.FDO.Schema.DataType.DataType_Byte:
+                propValueStr = fdoReader.GetByte(i).ToString();
+                valueType = AttributeType.Int;
+                break;
+
               case OSGeo.FDO.Schema.DataType.DataType_Int16:
                 propValueStr = fdoReader.GetInt16(i).ToString();
                 valueType = AttributeType.Int;
@@ -83,8 +88,8 @@ namespace FDOAddIn.Common
                 valueType = AttributeType.Date;
                 break;
 
-              // The reader has no getter for the other types (Boolean, Byte, Single ...), so they
-              // are skipped rather than given the previous property's value.
+              // The other types (Boolean, Single ...) get no EC property, so they are skipped
+              // rather than given the previous property's value.
               default:
                 continue;
             }

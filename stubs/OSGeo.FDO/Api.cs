@@ -168,6 +168,7 @@ namespace OSGeo.FDO.Commands.Feature
         bool ReadNext();
         bool IsNull(int index);
         string GetString(int index);
+        byte GetByte(int index);
         short GetInt16(int index);
         int GetInt32(int index);
         long GetInt64(int index);

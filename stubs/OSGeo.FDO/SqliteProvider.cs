@@ -346,6 +346,7 @@ internal sealed class FeatureReaderImp(ClassDefinition cls, SqliteDataReader rea
 
     public bool IsNull(int index) { Check(index); return reader.IsDBNull(index); }
     public string GetString(int index) => Get(index, Text);
+    public byte GetByte(int index) => Get(index, v => Convert.ToByte(v, Inv));
     public short GetInt16(int index) => Get(index, v => Convert.ToInt16(v, Inv));
     public int GetInt32(int index) => Get(index, v => Convert.ToInt32(v, Inv));
     public long GetInt64(int index) => Get(index, v => Convert.ToInt64(v, Inv));

@@ -47,10 +47,10 @@ namespace FDOAddIn.Tests
             Assert.Contains("Cell name=\"CELL1\" level=\"AsSymbol\" color=bylevel weight=bylevel linestyle=bylevel origin=(100,100,0) angle=90 ", design);
 
             // A fixed rotation is read with '.' in any culture; a Boolean column after a text one
-            // gets no stale value; in raw read a point without its text is reported and the layer goes on.
+            // gets no stale value and a TINYINT its own; in raw read a point without its text is reported and the layer goes on.
             string flags = Sqlite("CREATE TABLE geometry_columns(f_table_name TEXT, f_geometry_column TEXT, geometry_type INTEGER, coord_dimension INTEGER, srid INTEGER)",
-                "INSERT INTO geometry_columns VALUES('flags','geom',1,2,0)", "CREATE TABLE flags(id INTEGER PRIMARY KEY, name TEXT, ok BOOLEAN, geom BLOB)",
-                "INSERT INTO flags VALUES(1,'F1',1,@p0),(2,'F2',0,@p1)", Point(100, 100), Point(200, 200));
+                "INSERT INTO geometry_columns VALUES('flags','geom',1,2,0)", "CREATE TABLE flags(id INTEGER PRIMARY KEY, name TEXT, ok BOOLEAN, rank TINYINT, geom BLOB)",
+                "INSERT INTO flags VALUES(1,'F1',1,3,@p0),(2,'F2',0,4,@p1)", Point(100, 100), Point(200, 200));
             map = new Map(MsMap(Session.NewDir(), "turned.xml", flags, Layer("Turned", "Point", "flags",
                 "<entity_style><point_style><symbol>CELL1</symbol><rotation_column>45.5</rotation_column></point_style></entity_style>")), null);
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
@@ -60,7 +60,7 @@ namespace FDOAddIn.Tests
                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 Assert.Equal(new[] { "Turned:Cell:1", "Turned:Cell:2" }, Read(map));
                 Assert.Contains("origin=(100,100,0) angle=45.5 ", Session.Host.DesignText());
-                Assert.Contains("ec flags id=\"1-1\" id=1 name=\"F1\"\n", Session.Host.DesignText().Replace("\r", ""));
+                Assert.Contains("ec flags id=\"1-1\" id=1 name=\"F1\" rank=3\n", Session.Host.DesignText().Replace("\r", ""));
                 Globals.RawRead = true;
                 var messages = Session.MessagesOf(() => Assert.Empty(Read(new Map(MsMap(Session.NewDir(), "raw.xml", World, Layer("AsText", "Point", "points",
                     "<entity_style><text_style><text_column>name</text_column></text_style></entity_style>")), null))));
