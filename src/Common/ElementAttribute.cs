@@ -56,7 +56,7 @@ namespace FDOAddIn.Common
         {
             // Indexed by the numeric value of the FDO data type, so the order must follow that
             // enum. Values of 12 or more throw IndexOutOfRangeException.
-            AttributeType[] secType = 
+            AttributeType[] attributeTypes = 
             {
                 AttributeType.Boolean,
                 AttributeType.Int,
@@ -72,7 +72,7 @@ namespace FDOAddIn.Common
                 AttributeType.String
             };
 
-            return secType[(int)fdoType];
+            return attributeTypes[(int)fdoType];
         }
 
         public void SetType(OSGeo.FDO.Schema.DataType fdoType)

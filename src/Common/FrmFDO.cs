@@ -273,7 +273,7 @@ namespace FDOAddIn.Common
             {
             SaveFileDialog fileDialog = new SaveFileDialog();
             string dir = null;
-            bool selectedOnly = false;
+            bool saveAll = false;
             ComboboxItem item = (ComboboxItem)comboBox_MapList.SelectedItem;
             // With nothing selected, the dialog proposes "Untitled.xml" in FDO_MAP_DIR.
             if (item == null)
@@ -301,9 +301,9 @@ namespace FDOAddIn.Common
                 if (dlgRes == DialogResult.Cancel)
                     return;
                 else if (dlgRes == DialogResult.Yes)
-                    selectedOnly = false;
+                    saveAll = false;
                 else if (dlgRes == DialogResult.No)
-                    selectedOnly = true;
+                    saveAll = true;
                 }
 
             fileDialog.Filter = "MicroStation FDO XML (*.xml)|*.xml|Topocad FDO XML (*.xml)|*.xml|MicroStation Element Template (*.xml)|*.xml";
@@ -326,13 +326,13 @@ namespace FDOAddIn.Common
                 switch (fileDialog.FilterIndex)
                     {
                     case 1:
-                            new MS_MapXMLParser().SaveAsXML(Globals.ActiveMap, fileDialog.FileName, selectedOnly);
+                            new MS_MapXMLParser().SaveAsXML(Globals.ActiveMap, fileDialog.FileName, saveAll);
                             break;
                     case 2:
-                            new Topocad_MapXMLParser().SaveAsXML(Globals.ActiveMap, fileDialog.FileName, selectedOnly);
+                            new Topocad_MapXMLParser().SaveAsXML(Globals.ActiveMap, fileDialog.FileName, saveAll);
                             break;
                     case 3:
-                            new MapXMLParser().SaveAsElementTemplate(Globals.ActiveMap, fileDialog.FileName, selectedOnly);
+                            new MapXMLParser().SaveAsElementTemplate(Globals.ActiveMap, fileDialog.FileName, saveAll);
                             break;
                     }
                 }

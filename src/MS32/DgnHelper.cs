@@ -183,7 +183,7 @@ namespace FDOAddIn.MS32
         /// <returns>true or false</returns>
         public static bool CreateModel(string modelName, bool replaceExistingModel = true)
         {
-            bool error = true;
+            bool success = true;
 
             try 
             {
@@ -201,7 +201,7 @@ namespace FDOAddIn.MS32
                 }
                 else if (foundModel.Type == MsdModelType.Default)
                 {
-                    error = true;
+                    success = true;
                 }
                 else if (replaceExistingModel == true && Globals.ClearOutputModel == true)
                 {
@@ -216,10 +216,10 @@ namespace FDOAddIn.MS32
             catch (Exception e)
             {
                 ShowMessage(MessagePriority.Error, "CreateModel: " + e.Message);
-                error = false;
+                success = false;
             }
 
-            return error;            
+            return success;            
         }
 
         /// <summary>
