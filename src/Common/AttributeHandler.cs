@@ -24,11 +24,11 @@ namespace FDOAddIn.Common
         /// true, false or null. A subclass must override them to store attributes, and only the
         /// static helpers do real work.
         /// </summary>
-        public virtual void CreateSchema(string schemaName = "FDO_Instant_Schema", bool deleteExistingSchema = true) { }
+        public virtual void CreateSchema(string schemaName = Globals.INSTANT_SCHEMA_NAME, bool deleteExistingSchema = true) { }
 
-        public virtual bool ReadSchema(string schemaName = "FDO_Instant_Schema") { return true; }
+        public virtual bool ReadSchema(string schemaName = Globals.INSTANT_SCHEMA_NAME) { return true; }
 
-        public virtual void CloseSchema(string schemaName = "FDO_Instant_Schema") { }
+        public virtual void CloseSchema(string schemaName = Globals.INSTANT_SCHEMA_NAME) { }
 
         public virtual void CreateClassDefinition(string className, ClassDefinition classDefinition) { }
         

@@ -95,8 +95,8 @@ namespace FDOAddIn.Common
           CommandType cmdType = ((CommandType)commands[count]);
           DgnHelper.ShowMessage(MessagePriority.Information, cmdType.ToString());
 
-          // This flag depends only on the raw code 48 and not on the enum name printed above.
-          if(commands[count]==48)
+          // This flag compares the raw code, not the enum name printed above.
+          if(commands[count]==(int)CommandType.CommandType_CreateDataStore)
           {
             supportsCreateDatabase=true;
           }

@@ -243,8 +243,8 @@ namespace FDOAddIn.Common
             if (provider != null)
             {
                 // Only these two names count as DGN; a null provider is never DGN.
-                if (provider.Equals("DgnFile", StringComparison.CurrentCultureIgnoreCase) ||
-                    provider.Equals("DgnRaster", StringComparison.CurrentCultureIgnoreCase))
+                if (provider.Equals(Globals.ProviderDgnFile, StringComparison.CurrentCultureIgnoreCase) ||
+                    provider.Equals(Globals.ProviderDgnRaster, StringComparison.CurrentCultureIgnoreCase))
                     isDgn = true;
             }
 

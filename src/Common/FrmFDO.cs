@@ -46,9 +46,9 @@ namespace FDOAddIn.Common
             // starts out ticked.
             checkBox_CheckAll.Checked = true;
 
-            // Setting index 0 raises SelectedIndexChanged, which disables comboBox_MapView because
-            // only index 2 enables it.
-            comboBox_SpatialFilter.SelectedIndex = 0;   // View
+            // Selecting View raises SelectedIndexChanged, which disables comboBox_MapView because
+            // only MapView enables it.
+            comboBox_SpatialFilter.SelectedIndex = (int)MSSpatialConstraint.View;
 
             listView_Features.View = System.Windows.Forms.View.Details;
             // A width of -1 sizes the single column to its content.
@@ -102,7 +102,7 @@ namespace FDOAddIn.Common
                 }
 
             // Keep nothing loaded (empty map)
-            Map map = new Map("Untitled");
+            Map map = new Map(Globals.UNTITLED_FILE);
             Globals.ActiveMap = map;
             textBox_MapName.Text = map.MapName;
 
@@ -163,7 +163,7 @@ namespace FDOAddIn.Common
                     // The first colon splits the value: "A:B:C" gives provider "A" and connect
                     // string "B:C", so a drive letter in the connect string stays.
                     string[] setting = DgnHelper.GetCfgVariable("FDO_DEFAULT_CONNECT", false).Split(new[] { ':' }, 2);
-                    connectInfo = new ConnectionInfo("Instant Connection");
+                    connectInfo = new ConnectionInfo(Globals.INSTANT_CONNECTION_NAME);
                     connectInfo.Provider = setting[0];
                     if (setting.Length > 1)
                         {
@@ -185,7 +185,7 @@ namespace FDOAddIn.Common
                         if (newSchema != null)
                             {
                             map.LoadMapLayersFromClasses(newSchema);
-                            map.MapName = "Instant Map";
+                            map.MapName = Globals.INSTANT_MAP_NAME;
                             Globals.ActiveMap = map;
                             textBox_MapName.Text = map.MapName;
 
@@ -195,7 +195,7 @@ namespace FDOAddIn.Common
                             // The text "Untitled" makes comboBox_MapList_SelectedIndexChanged
                             // return early, so the instant map built here is not replaced by a
                             // file load. The non-empty Value marks the entry to be replaced later.
-                            item2.Text = Path.GetFileName("Untitled");
+                            item2.Text = Globals.UNTITLED_FILE;
                             item2.Value = "Make sure this one is replaced";
                             if (item != null && item.Value.Length > 0)  // replace the old connection
                                 comboBox_MapList.Items[0] = item2;
@@ -366,7 +366,7 @@ namespace FDOAddIn.Common
                 {
                 ComboboxItem item = (ComboboxItem)comboBox_MapList.SelectedItem;
                 // Untitled = empty map
-                if (item.Text.Equals("Untitled")) return;
+                if (item.Text.Equals(Globals.UNTITLED_FILE)) return;
 
                 string mapListDirectory = DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true);
                 // Same resolution rule as IsFileInMaplist: the stored folder if there is one, else
@@ -389,9 +389,9 @@ namespace FDOAddIn.Common
 
         private void comboBox_SpatialFilter_SelectedIndexChanged(object sender, EventArgs e)
             {
-            // Index 2 is the "MapView" entry. button_ViewCommand_Click and button_Load_Click use
-            // the same positions, so reordering the combo items changes all three.
-            if (comboBox_SpatialFilter.SelectedIndex == 2) // Map View
+            // The combo's positions are the MSSpatialConstraint values, here as in
+            // button_ViewCommand_Click and button_Load_Click, so reordering the items changes all three.
+            if (comboBox_SpatialFilter.SelectedIndex == (int)MSSpatialConstraint.MapView)
                 {
                 comboBox_MapView.Enabled = true;
                 }
@@ -403,22 +403,22 @@ namespace FDOAddIn.Common
 
         private void button_ViewCommand_Click(object sender, EventArgs e)
             {
-            switch (comboBox_SpatialFilter.SelectedIndex)
+            switch ((MSSpatialConstraint)comboBox_SpatialFilter.SelectedIndex)
                 {
-                case 0: // View
+                case MSSpatialConstraint.View:
                     DgnHelper.RunKeyinCommand("dialog namedviews");
                     break;
-                case 1: // Fence
+                case MSSpatialConstraint.Fence:
                     DgnHelper.RunKeyinCommand("place fence block");
                     break;
-                case 2: // Map View
+                case MSSpatialConstraint.MapView:
                     // Show dlg from here to handle the *named Map Views* count/list change
                     FrmMapView frmMapView = new FrmMapView();
                     frmMapView.ShowDialog();
 
                     LoadMapViewList();
                     break;
-                case 3: // All
+                case MSSpatialConstraint.All:
                     break;
                 }
             }

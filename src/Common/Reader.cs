@@ -77,10 +77,10 @@ namespace FDOAddIn.Common
       string provider = Globals.ActiveMap.GetConnectionInfo(mapLayer.ConnectionName).Provider;
       switch (provider)
       {
-        case "DgnFile":
+        case Globals.ProviderDgnFile:
           ReadFile(mapLayer, spatialFilterStr);
           break;
-        case "DgnRaster":
+        case Globals.ProviderDgnRaster:
           ReadRaster(mapLayer, spatialFilterStr);
           break;
         default:

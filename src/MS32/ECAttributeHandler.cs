@@ -36,7 +36,7 @@ namespace FDOAddIn.MS32
         /// Create a ECSchema object or load it from the model
         /// </summary>
         /// <param name="schemaName"></param>
-        public override void CreateSchema(string schemaName = "FDO_Instant_Schema", 
+        public override void CreateSchema(string schemaName = Globals.INSTANT_SCHEMA_NAME, 
             bool deleteExistingSchema = true)
         {
             // Schema, class and property names are reduced with the same helper, and the original
@@ -73,7 +73,7 @@ namespace FDOAddIn.MS32
             }
         }
 
-        public override void CloseSchema(string schemaName = "FDO_Instant_Schema")
+        public override void CloseSchema(string schemaName = Globals.INSTANT_SCHEMA_NAME)
         {
             
         }
