@@ -107,7 +107,7 @@ namespace FDOAddIn.Common
                     PropertyValue propValue = propertyValues.FindItem(propertyName);
                     if (propValue != null)
                     {
-                        return ((string)propValue.Value.ToString());
+                        return propValue.Value.ToString();
                     }
                 }
             }
@@ -239,7 +239,7 @@ namespace FDOAddIn.Common
                             if (attr.Value != null)
                             {
                                 // Any nonzero integer value becomes true.
-                                OSGeo.FDO.Expression.BooleanValue value = new BooleanValue((attr.GetIntValue() == 0 ? false : true));
+                                OSGeo.FDO.Expression.BooleanValue value = new BooleanValue(attr.GetIntValue() != 0);
                                 propertyValue = new PropertyValue(attr.Name, value);
                             }
                             break;

@@ -266,9 +266,7 @@ namespace FDOAddIn.Common
                 if (IsDgnProvider(provider))
                     return result;
 
-                IConnection conn = null;
-
-                conn = ConnectionHandler.FDOManager.CreateConnection(provider);
+                IConnection conn = ConnectionHandler.FDOManager.CreateConnection(provider);
 
                 if (conn == null)
                     DgnHelper.ShowMessage(MessagePriority.Error, "IsPasswordRequired: Cannot create a connection");

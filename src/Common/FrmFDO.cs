@@ -78,8 +78,7 @@ namespace FDOAddIn.Common
                 }
 
             comboBox_MapList.Items.Clear();
-            string mapListDirectory = string.Empty;
-            mapListDirectory = DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true);
+            string mapListDirectory = DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true);
 
             // Add maps from list
             DirectoryInfo di = new DirectoryInfo(mapListDirectory);
@@ -577,7 +576,7 @@ namespace FDOAddIn.Common
             DgnHelper.CreateLevel((MapLayer)listView_Features.FocusedItem.Tag, false);
 
             // Set visibility
-            listView_Features.FocusedItem.Checked = listView_Features.FocusedItem.Checked ? false : true;
+            listView_Features.FocusedItem.Checked = !listView_Features.FocusedItem.Checked;
             }
 
         private void editMenuItem_Click(object sender, EventArgs e)
@@ -720,8 +719,7 @@ namespace FDOAddIn.Common
         private int IsFileInMaplist(string filePath)
             {
             int z = 0;
-            string mapListDirectory = string.Empty;
-            mapListDirectory = DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true);
+            string mapListDirectory = DgnHelper.GetCfgVariable("$(FDO_MAP_LIST_DIR)", true);
             foreach (ComboboxItem item in comboBox_MapList.Items)
                 {
                 string path = item.Value.Length > 0 ? item.Value + item.Text : mapListDirectory + item.Text;

@@ -86,7 +86,7 @@ namespace FDOAddIn.Common
             }
             if (DgnHelper.IsCfgVariableDefined("FDO_CLEAR_OUTPUT_MODEL"))
             {
-                Globals.ClearOutputModel = (System.Convert.ToInt32(DgnHelper.GetCfgVariable("FDO_CLEAR_OUTPUT_MODEL")) == 0 ? false : true);
+                Globals.ClearOutputModel = System.Convert.ToInt32(DgnHelper.GetCfgVariable("FDO_CLEAR_OUTPUT_MODEL")) != 0;
             }
         }
     }

@@ -112,8 +112,7 @@ namespace FDOAddIn.Common
                 {
                   string uppercaseEncoding = output.Substring(pos + 3, 4);
                   output = output.Substring(0, pos + 3) + uppercaseEncoding.ToUpper() + output.Substring(pos + 7);
-                  int pos2 = pos + 3;
-                  pos = output.IndexOf("__x", pos2);
+                  pos = output.IndexOf("__x", pos + 3);
                 }
             }
             return output;

@@ -620,7 +620,7 @@ namespace FDOAddIn.Common
 			// nested loops over the same map would move each other's position. Starting a foreach
 			// resets the position to -1.
 			this.position = -1;
-			return (IEnumerator)this;
+			return this;
 		}
 
 		/// <summary>
@@ -676,8 +676,7 @@ namespace FDOAddIn.Common
 		/// </summary>
 		public override string ToString()
 		{
-			string str = string.Empty;
-			str = "MapName=" + MapName + Environment.NewLine;
+			string str = "MapName=" + MapName + Environment.NewLine;
 			str += "Connection:" + Environment.NewLine;
 			for (int i = 0; i < Connections.Count; i++)
 			{

@@ -46,12 +46,11 @@ namespace FDOAddIn.Common
 		/// </summary>
 		public string GetGeometryFilter()
 		{
-			string polygon = string.Empty;
 			// A new NumberFormatInfo is culture-independent, so coordinates always use "." as the
 			// decimal separator.
 			NumberFormatInfo nf = new NumberFormatInfo();
 			double buff = Buffer / 2;
-			polygon = string.Format("INTERSECTS GeomFromText('POLYGON XY (({0} {1},{2} {3},{4} {5},{6} {7},{8} {9}))')",
+			string polygon = string.Format("INTERSECTS GeomFromText('POLYGON XY (({0} {1},{2} {3},{4} {5},{6} {7},{8} {9}))')",
 				Convert.ToString(Center_E - buff, nf),
 				Convert.ToString(Center_N - buff, nf),
 				Convert.ToString(Center_E - buff, nf),

@@ -226,8 +226,7 @@ namespace FDOAddIn.Common
                 }
 
                 /// Create the Element -- begin
-                Element newElement = null;
-                newElement = ElementCreator.CreateElement(fgfGeometry, propPositionText, rotation);
+                Element newElement = ElementCreator.CreateElement(fgfGeometry, propPositionText, rotation);
                 /// Create the Element -- end
 
                 /// Add the Element -- begin

@@ -479,7 +479,7 @@ namespace FDOAddIn.MS32
             };
 
             // A popup alert is raised only for MessageAlert.Dialog.
-            bool alertMode = (alert == MessageAlert.Dialog) ? true : false;
+            bool alertMode = alert == MessageAlert.Dialog;
             
             app.MessageCenter.AddMessage(message, details, priorityList[(int)priority], alertMode);
         }

@@ -108,11 +108,11 @@ namespace FDOAddIn.MS32
                 fdoClass.DisplayLabel = className;
 
                 // add {pName, object.ToString()} pairs as user data
-                if (propList != (PropertyDefinitionCollection)null)
+                if (propList != null)
                 {
                     for (int p = 0; p < propList.Count; p++)
                     {
-                        string orgName = ((SchemaElement)propList[p]).Name;
+                        string orgName = propList[p].Name;
                         string safeName = Helper.MakeStringAlphaNumericOnly(orgName, true);
 
                         // Only data properties of the listed types get an EC property. Other
