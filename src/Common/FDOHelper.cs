@@ -6,7 +6,7 @@ using FDOAddIn.MS32;
 namespace FDOAddIn.Common
 {
     /// <summary>
-    /// The Read job: the layers, spatial constraint and map view chosen last, and their reading
+    /// Reading: the layers, spatial constraint and map view chosen last, and their reading
     /// into the output model.
     /// </summary>
     public static class FDOHelper

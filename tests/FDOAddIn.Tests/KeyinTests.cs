@@ -1,4 +1,4 @@
-// The key-ins of the add-in's own key-in table, and the map jobs behind the panel's buttons.
+// The key-ins of the add-in's own key-in table, and the map files and pick lists behind the panel's buttons.
 using System;
 using System.Collections;
 using System.Linq;

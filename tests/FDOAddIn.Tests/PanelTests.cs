@@ -1,4 +1,4 @@
-// The panel's jobs, driven as a user drives them: FDO DIALOG, then its buttons and dialogs.
+// The panel, driven as a user drives it: FDO DIALOG, then its buttons and dialogs.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The rules, branches and error paths the jobs rest on.
+// The rules, branches and error paths under the key-ins and the panel.
 using System;
 using System.Linq;
 using FDOAddIn.Common;
