@@ -198,17 +198,17 @@ namespace FDOAddIn.Common
 				{
 					if (!layer.IsSelected && !saveAll)
 						continue;
-					string mascColor;
+					string templateColor;
 					if (DgnHelper.GetColorTypeFromRawColor(layer.Color) == ColorType.Indexed)
 					{
 						// Indexed colours store the index with a zero RGB. Other colours are
 						// written as their RGB, e.g. #FF8000 gives [255,128,0].
-						mascColor = string.Format("0,1,{0}:[0,0,0]:\\\\\\", layer.Color);
+						templateColor = string.Format("0,1,{0}:[0,0,0]:\\\\\\", layer.Color);
 					}
 					else
 					{
 						Color c = DgnHelper.GetSystemColorFromRawColor(layer.Color);
-						mascColor = string.Format("0,2,0:[{0},{1},{2}]:\\\\\\", c.R, c.G, c.B);
+						templateColor = string.Format("0,2,0:[{0},{1},{2}]:\\\\\\", c.R, c.G, c.B);
 					}
 
 					// Declares this namespace with the prefix X on each parameter element.
@@ -227,7 +227,7 @@ namespace FDOAddIn.Common
 
 					XElement xColor = new XElement("Colors",
 						new XElement("Color",
-							new XElement("Value", mascColor)));
+							new XElement("Value", templateColor)));
 
 					XElement xWeight = new XElement("Weights",
 						new XElement("Weight",
