@@ -371,7 +371,7 @@ namespace FDOAddIn.Common
 			{
 				if (fc.ClassType == ClassType.ClassType_FeatureClass)
 				{
-					global::FDOAddIn.MS32.MapLayer ml = new global::FDOAddIn.MS32.MapLayer(fc, conInfo.Name);
+					MapLayer ml = new MapLayer(fc, conInfo.Name);
 					if (ml.FeatureName != null)
 					{
 						// Priorities run 0, 1, 2 and so on over kept layers only; classes without

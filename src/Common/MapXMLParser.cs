@@ -98,7 +98,7 @@ namespace FDOAddIn.Common
 		/// </summary>
 		/// <param name="node">The XML node</param>
 		/// <returns>The element MapLayer</returns>
-		public virtual global::FDOAddIn.MS32.MapLayer GetMapLayer(XmlNode node)
+		public virtual MapLayer GetMapLayer(XmlNode node)
 		{
 			return null;
 		}
@@ -130,7 +130,7 @@ namespace FDOAddIn.Common
 		/// </summary>
 		/// <param name="node">The XML node</param>
 		/// <param name="mapLayer">The MapLayer</param>
-		public virtual void GetAttributeInfo(XmlNode node, ref global::FDOAddIn.MS32.MapLayer mapLayer)
+		public virtual void GetAttributeInfo(XmlNode node, ref MapLayer mapLayer)
 		{
 		}
 
